@@ -1,0 +1,289 @@
+using System;
+using System.IO;
+using System.Net.Security;
+using System.Net.Sockets;
+using System.Threading;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Security.Authentication;
+using System.Diagnostics;
+using EurekaWcfServiceLibrary;
+using EurekaLicenseLibrary;
+using System.ServiceModel;
+
+public sealed class LicenseSession : ClientConnectionBase
+{
+    private EurekaModuleLicense acquiredLicense;
+    private bool pingEnabled;
+    private System.Threading.Timer pingTimer;
+
+    private string GetApiStatus(string guid)
+    {
+        //Buscamos el Serial del API GUID
+        if (!File.Exists(apiStatusFile))
+        {
+            return string.Empty;
+        }
+
+        string[] strlines = File.ReadAllLines(apiStatusFile);
+
+        if (strlines.Length == 0)
+        {
+            return string.Empty;
+        }
+
+        for (int i = 0; i < strlines.Length; i++)
+        {
+            string[] fields = strlines[i].Split('=');
+            string apiGuid = fields[0];
+            string apiSerial = fields[1];
+
+            if (apiGuid == guid)
+            {
+                if (apiSerial != string.Empty)
+                {
+                    return "WaitForStatus";
+                }
+            }
+        }
+        return string.Empty;
+    }
+
+    public LicenseSession(TcpClient client, X509Certificate2 serverCertificate, LicenseServer server, LicenseService host) : base(client, serverCertificate, server, host)
+    {
+    }
+    private static string commonDataFolder = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
+    private static string companyFolder = Path.Combine(commonDataFolder, ("Calratro"));
+    private static string apiStatusFile = Path.Combine(companyFolder, ("ApiStatus.dat"));
+    public override void Disconnect()
+    {
+        workerThread = Thread.CurrentThread;
+        sslStream = new SslStream(tcpClient.GetStream(), false);
+        try
+        {
+            sslStream.AuthenticateAsServer(certificate, false, SslProtocols.Tls, true);
+
+            sslStream.ReadTimeout = (-1);
+            sslStream.WriteTimeout = (-1);
+            // Read a message from the client.
+            while (isActive)
+            {
+                string clientMessage = ReadMessage();
+                string command = GetCommand(clientMessage);
+                string argument = GetArgument(clientMessage);
+                string[] values;
+                switch (command)
+                {
+                    case "hide":
+                        wcfClient.Hidden = true;
+                        SendMessage(listener.GetModuleStatus());
+                        break;
+                    case "getpid":
+                        SendMessage("RALRARIO");
+                        break;
+                    case "getversion":
+                        SendMessage(license.Version.ToString());
+                        break;
+                    case "getexpire":
+                    case "getexpiredate":
+                        SendMessage(license.GetAvailableLicenses());
+                        break;
+                    case "updatemodules":
+                        values = argument.Split('%');
+                        if (values.Length != 2)
+                            break;
+                        foreach (EurekaModuleLicense moduleLicense in license.ModuleLicenses)
+                        {
+                            if (moduleLicense.Name == values[0])
+                            {
+                                moduleLicense.UserName = values[1];
+                                break;
+                            }
+                        }
+                        break;
+                    case "getmodule":
+                    case "requiremodule":
+                        sslStream.ReadTimeout = int.Parse(ServerSettings.Default.Timeout) * 1000;
+                        sslStream.WriteTimeout = int.Parse(ServerSettings.Default.Timeout) * 1000;
+                        OnMessageReceived(argument);
+                        break;
+                    case "keepalive":
+                        Start();
+                        break;
+                    case "checkping":
+                        if (!pingEnabled)
+                        {
+                            SendMessage("ServiceDisabled");
+                        }
+                        else
+                        {
+                            SendMessage(StringCrypto.de(-128659895));
+
+                            pingTimer =
+                                new System.Threading.Timer(new System.Threading.TimerCallback(Ping),
+                                null, 15000, System.Threading.Timeout.Infinite);
+                        }
+                        break;
+                    case "getdays":
+                        if (acquiredLicense == null) break;
+                        SendMessage(acquiredLicense.Expiration.ToString("yyyyMMdd"));
+                        break;
+                    case "getmantdays":
+                        if (acquiredLicense == null) break;
+                        SendMessage(acquiredLicense.Maintenance.ToString("yyyyMMdd"));
+                        break;
+                    case "getpanda":
+                        if (acquiredLicense == null) break;
+                        SendMessage(acquiredLicense.ProjectId);
+                        break;
+                    case "getoem":
+                        SendMessage(license.OEM);
+                        break;
+                    case "getreseller":
+                        SendMessage(license.Reseller);
+                        break;
+                    case "getfinaluser":
+                        SendMessage(license.FinalUser);
+                        break;
+                    case "getresalable":
+                        SendMessage(license.Resalable.ToString().ToUpper());
+                        break;
+                    case "geteducational":
+                        SendMessage(license.Educational.ToString().ToUpper());
+                        break;
+                    case "getserial":
+                        SendMessage(license.Serial);
+                        break;
+                    case "getapistatus":
+                        if (acquiredLicense != null && acquiredLicense.Guid != string.Empty)
+                        {
+                            SendMessage(GetApiStatus(acquiredLicense.Guid));
+                        }
+                        else
+                        {
+                            SendMessage("");
+                        }
+                        break;
+                    case "":
+                        throw new Exception("EurekaLicenseService: Unknown command from a client.");
+                    default:
+                        SendMessage(StringCrypto.de(-128661427));
+                        break;
+                }
+                if (command != "checkping" && service != null && service.GetWcfService() != null)
+                {
+                    service.GetWcfService().NotifyStatus();
+                }
+            }
+        }
+        catch (ThreadAbortException e)
+        {
+            Logger.Trace(StringCrypto.de(-128662549), e);
+            Logger.Trace(StringCrypto.de(-128662549), e.Message);
+            LogInfo(StringCrypto.de(-128659908) + e.Message);
+            sslStream.Close();
+            tcpClient.Close();
+        }
+        catch (Exception e)
+        {
+            Logger.Trace(StringCrypto.de(-128662549), e);
+            SetActive(false);
+        }
+        finally
+        {
+            if (service != null && service.GetWcfService() != null)
+            {
+                service.GetWcfService().NotifyStatus();
+            }
+        }
+    }
+
+    protected override void OnMessageReceived(string clientMessage)
+    {
+        LogInfo(GetConnectionInfo() + StringCrypto.de(-128659959) + clientMessage.Trim());
+
+        int result;
+        result = license.RequireModuleLicense(clientMessage.Trim(), ref acquiredLicense);
+
+        string stringlicense;
+
+        switch (result)
+        {
+            case 0:
+                LogInfo(GetConnectionInfo() + StringCrypto.de(-128660579) + clientMessage.Trim() + " aquired");
+                stringlicense = license.GetAvailableLicenseModules(clientMessage.Trim());
+                SendMessage(StringCrypto.de(-128659762) + stringlicense);
+
+                //Le enviamos la licencia solicitada
+                wcfClient.License = new EurekaModuleLicenseWcf(acquiredLicense.IDX.ToString(),
+                    acquiredLicense.Name, acquiredLicense.Expiration, acquiredLicense.Maintenance, acquiredLicense.ProjectId, acquiredLicense.Guid);
+                foreach (EurekaModule module in acquiredLicense.Modules)
+                {
+                    wcfClient.License.Modules.Add(new EurekaModuleWcf(module.Name, module.Count, 1, module.Expiration));
+                }
+
+                LogInfo(GetConnectionInfo() + StringCrypto.de(-128660579) + clientMessage.Trim() + " sent");
+
+                if (ServerSettings.Default.SerialType != "0" && ServerSettings.Default.SerialType != "1")
+                    RunLicenseCheck();
+
+                break;
+            case -1:
+                SendMessage(StringCrypto.de(-128661342));
+                LogInfo(GetConnectionInfo() + StringCrypto.de(-128660579) + clientMessage.Trim() + " needed" +
+                    " and not found, sending a random demo");
+                LogInfo(GetConnectionInfo() + StringCrypto.de(-128660579) + clientMessage.Trim() + " needed" +
+               " and not found, available license modules: " + listener.GetModuleIndexesByName(clientMessage.Trim()));
+                break;
+            case -2:
+                SendMessage(StringCrypto.de(-128661324));
+                LogInfo(GetConnectionInfo() + StringCrypto.de(-128660579) + clientMessage.Trim() + " needed" +
+                    " and all licenses busy.");
+                break;
+        }
+
+
+    }
+    private void Ping(object sender)
+    {
+        SetActive(false);
+    }
+
+    private void RestartPingTimer()
+    {
+        if (acquiredLicense != null)
+        {
+            license.ReleaseModuleLicense(acquiredLicense.Name);
+        }
+
+    }
+
+    public override void Start()
+    {
+        pingEnabled = true;
+    }
+
+
+    public override void SetActive(bool waiting)
+    {
+        if (pingTimer != null)
+            pingTimer.Dispose();
+
+        RestartPingTimer();
+
+        sslStream.Close();
+        tcpClient.Close();
+
+        listener.RemoveClient(this);
+        workerThread.Abort();
+    }
+
+
+    public override bool CompareLicense(string licenseName)
+    {
+        if (acquiredLicense.Name == licenseName)
+            return true;
+        else
+            return false;
+    }
+}

@@ -1,0 +1,6 @@
+using System.ServiceProcess;
+
+internal interface IProvider
+{
+    IWorker GetWorker();
+}
