@@ -4,6 +4,10 @@ namespace EurekaLicenseLibrary
 {
     public class EurekaModule
     {
+        public const string CONN = "EUREKA_BASE";
+        public const string BASE = "EUREKA_PRO";
+        public const string GUI = "EUREKA_STANDARD";
+
         string _name;
         int _counter;
         int _max;

@@ -5,6 +5,11 @@ namespace EurekaLicenseLibrary
 {
     public class Logger
     {
+        public const string LOG_GROUP_SYSTEM = "system";
+        public const string LOG_EVENT_SERVICE = "service";
+        public const string LOG_EVENT_EXCEPTION = "exception";
+        public const string LOG_CATEGOTY_NONE = "none";
+
         static string _cmnFolder = Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData);
         static string _parentFolder = "EurekaSip";
         static string _sip = "sip.log";

@@ -1,7 +1,5 @@
 using System.Management;
 
-using dkteam;
-
 namespace EurekaLicenseLibrary
 {
     public static class EurekaLicenseErrorCode

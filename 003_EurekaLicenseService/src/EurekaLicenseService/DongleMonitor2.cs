@@ -11,7 +11,7 @@ public sealed class DongleMonitor2
     {
         
 	}
-    public override void Monitor()
+    public override void Run()
     {
         monitorThread = Thread.CurrentThread;
         try

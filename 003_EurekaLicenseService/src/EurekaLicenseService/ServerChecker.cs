@@ -9,7 +9,7 @@ public sealed class DongleMonitor : MonitorBase
     {
     }
 
-    public override void Execute()
+    public override void Run()
     {
         monitorThread = Thread.CurrentThread;
         try

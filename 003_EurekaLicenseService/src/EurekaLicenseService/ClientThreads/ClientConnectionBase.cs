@@ -73,6 +73,11 @@ public abstract class ClientConnectionBase
 		return false;
 	}
 
+	public virtual bool CompareLicense(string licenseName)
+	{
+		return false;
+	}
+
 	#endregion
 
 	#region Protected/Private methods
@@ -111,9 +116,9 @@ public abstract class ClientConnectionBase
 	{
 		try
 		{
-			if (messageSent.Length >= 8)
+			if (messageSent.IndexOf(' ') != -1)
 			{
-				return messageSent.Substring(0, 7);
+				return messageSent.Substring(0, messageSent.IndexOf(' '));
 			}
 			else
 			{
@@ -130,9 +135,9 @@ public abstract class ClientConnectionBase
 	{
 		try
 		{
-			if (messageSent.Length > 8)
+			if (messageSent.IndexOf(' ') != -1)
 			{
-				return messageSent.Substring(8, messageSent.Length - 8);
+				return messageSent.Substring(messageSent.IndexOf(' ') + 1);
 			}
 			else
 			{

@@ -7,8 +7,6 @@ using System.Text;
 
 using System.Xml;
 
-using dkteam;
-
 
 
 namespace EurekaLicenseLibrary
@@ -1020,6 +1018,16 @@ namespace EurekaLicenseLibrary
             get { return _timeoutKA; }
 
             set { _timeoutKA = value; }
+
+        }
+
+
+
+        public String ServiceName
+
+        {
+
+            get { return "EurekaLicenseService"; }
 
         }
 

@@ -172,9 +172,9 @@ public sealed class ClientSession
     {
         try
         {
-            if (process.Length >= 8)
+            if (process.IndexOf(' ') != -1)
             {
-                return process.Substring(0, 7);
+                return process.Substring(0, process.IndexOf(' '));
             }
             else
             {
@@ -191,9 +191,9 @@ public sealed class ClientSession
     {
         try
         {
-            if (process.Length > 8)
+            if (process.IndexOf(' ') != -1)
             {
-                return process.Substring(8, process.Length - 8);
+                return process.Substring(process.IndexOf(' ') + 1);
             }
             else
             {

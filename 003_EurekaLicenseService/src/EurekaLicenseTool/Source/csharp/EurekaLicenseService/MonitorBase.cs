@@ -28,7 +28,7 @@ public abstract class MonitorBase
     /// <summary>
     /// Progresses the check.
     /// </summary>
-    public virtual void Monitor()
+    public virtual void Run()
     {
     }
 
