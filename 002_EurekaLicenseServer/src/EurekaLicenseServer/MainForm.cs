@@ -46,8 +46,8 @@ public sealed class MainForm : Form
     private BackgroundWorker restartWorker;
 
     private static string commonAppDataPath = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
-    private static string dataFolderPath = Path.Combine(commonAppDataPath, "FendeNor");
-    private static string passwordMapPath = Path.Combine(dataFolderPath, "map2.txt");
+    private static string dataFolderPath = Path.Combine(commonAppDataPath, "EurekaSip");
+    private static string passwordMapPath = Path.Combine(dataFolderPath, "id.txt");
 
     private string appVersion = Assembly.GetExecutingAssembly().GetName().Version.ToString();
 
@@ -1236,6 +1236,7 @@ public sealed class MainForm : Form
         treeView1.Name = "treeView1";
         treeView1.Nodes.AddRange(new TreeNode[] {
             (TreeNode)resources.GetObject("treeView1.Nodes")});
+        treeView1.Nodes[0].Name = "rootNode"; // Mono's TreeNode deserialization drops the Name
         treeView1.ShowRootLines = false;
         treeView1.BeforeCollapse += new TreeViewCancelEventHandler(treeView1_BeforeCollapse);
         treeView1.KeyDown += new KeyEventHandler(treeView_KeyDown);
@@ -1300,6 +1301,7 @@ public sealed class MainForm : Form
         treeView2.Name = "treeView2";
         treeView2.Nodes.AddRange(new TreeNode[] {
             (TreeNode)resources.GetObject("treeView2.Nodes")});
+        treeView2.Nodes[0].Name = "rootNode2"; // Mono's TreeNode deserialization drops the Name
         treeView2.ShowRootLines = false;
         treeView2.BeforeCollapse += new TreeViewCancelEventHandler(treeView2_BeforeCollapse);
         treeView2.KeyDown += new KeyEventHandler(treeView_KeyDown);

@@ -95,8 +95,8 @@ public sealed class FloatingLicenseSession : ClientConnectionBase
     {
     }
     private static string commonDataFolder = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
-    private static string companyFolder = Path.Combine(commonDataFolder, ("Calratro"));
-    private static string apiStatusFile = Path.Combine(companyFolder, ("ApiStatus.dat"));
+    private static string companyFolder = Path.Combine(commonDataFolder, ("EurekaSip"));
+    private static string apiStatusFile = Path.Combine(companyFolder, ("id.txt"));
     public override void Disconnect()
     {
         workerThread = Thread.CurrentThread;
@@ -379,7 +379,7 @@ public sealed class FloatingLicenseSession : ClientConnectionBase
     {
         if (acquiredLicense != null)
         {
-            license.ReleaseModuleLicense(acquiredLicense.IDX.ToString());
+            license.ReleaseModuleLicense(acquiredLicense.ID.ToString());
             foreach (EurekaFloatingModuleWcf fm in wcfClient.FloatingModules)
             {
                 license.ReleaseFloatingModule(fm.Id);

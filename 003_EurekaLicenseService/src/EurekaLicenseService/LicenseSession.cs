@@ -53,8 +53,8 @@ public sealed class LicenseSession : ClientConnectionBase
     {
     }
     private static string commonDataFolder = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
-    private static string companyFolder = Path.Combine(commonDataFolder, ("Calratro"));
-    private static string apiStatusFile = Path.Combine(companyFolder, ("ApiStatus.dat"));
+    private static string companyFolder = Path.Combine(commonDataFolder, ("EurekaSip"));
+    private static string apiStatusFile = Path.Combine(companyFolder, ("id.txt"));
     public override void Disconnect()
     {
         workerThread = Thread.CurrentThread;
@@ -253,7 +253,7 @@ public sealed class LicenseSession : ClientConnectionBase
     {
         if (acquiredLicense != null)
         {
-            license.ReleaseModuleLicense(acquiredLicense.Name);
+            license.ReleaseModuleLicense(acquiredLicense.ID.ToString());
         }
 
     }
