@@ -601,7 +601,7 @@ namespace EurekaLicenseLibrary
             {
                 moduleId = 0;
             }
-            SetAlias(licenseOem, ref licenseInfo);
+            SetAlias(idx.ToString(), ref licenseInfo);
             EurekaModuleLicense moduleListLicense = new EurekaModuleLicense(idx, moduleId, licenseInfo, 
                 expDate, licenseMaint, licenseAlias, licenseDate, modules);
             mModuleLicenses.Add(moduleListLicense);
@@ -812,7 +812,7 @@ namespace EurekaLicenseLibrary
             lock (lockObj)
             { 
                 //create if not exist a dictioary item
-                string dictKey = mID + idx + EurekaLicenseUtility.UnixTime(mLastEdit);
+                string dictKey = mID + mModuleLicenses[idx].ID + EurekaLicenseUtility.UnixTime(mLastEdit);
                 if (!ServerSettings.Default.Aliases.ContainsKey(dictKey))
                 {
                     ServerSettings.Default.Aliases.Add(dictKey, string.Empty);

@@ -91,9 +91,9 @@ namespace EurekaLicenseLibrary
 
         // Settings for saving passwords securely
 
-        private byte[] entropy = System.Text.Encoding.UTF8.GetBytes("EurekaLicenseMainPassword");
+        private byte[] entropy = System.Text.Encoding.UTF8.GetBytes("EurekaLicenseMainPasswordEntropy");
 
-        private byte[] vector = System.Text.Encoding.UTF8.GetBytes("EurekaV1ctor");
+        private byte[] vector = System.Text.Encoding.UTF8.GetBytes("EurekaV1ctor0000");
 
         private String _masterPassword = String.Empty;
 

@@ -1,0 +1,222 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net.Security;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Security.Authentication;
+using System.Text;
+using System.Threading;
+using EurekaLicenseLibrary;
+using Xunit;
+
+[CollectionDefinition("Eureka", DisableParallelization = true)]
+public class EurekaCollection
+{
+}
+
+/// <summary>Behind the licence check: the licence is set through EurekaLicense's own members.</summary>
+static class Lic
+{
+    public static EurekaLicense Reset(int version)
+    {
+        EurekaLicense lic = EurekaLicense.Instance;
+        lic.UnlockAllLicenses();
+        lic.Version = version;
+        lic.ModuleLicenses = new List<EurekaModuleLicense>();
+        lic.GetEurekaModuleList().Clear();
+        lic.GetEurekaFloatingModuleList().Clear();
+        return lic;
+    }
+
+    public static EurekaModuleLicense AddLicense(int id, string name, DateTime exp, params string[] modules)
+    {
+        List<EurekaModule> list = modules.Select(m => new EurekaModule(m, 1, exp)).ToList();
+        EurekaModuleLicense license = new EurekaModuleLicense(id, 10 + id, name, exp, new DateTime(2030, 1, 1), "P" + id, "guid-" + id, list);
+        EurekaLicense.Instance.ModuleLicenses.Add(license);
+        return license;
+    }
+}
+
+static class Reflect
+{
+    public static object Call(object target, string method, params object[] args)
+    {
+        try
+        {
+            return target.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).Invoke(target, args);
+        }
+        catch (TargetInvocationException e)
+        {
+            throw e.InnerException;
+        }
+    }
+
+    public static object Get(object target, string field)
+    {
+        return target.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).GetValue(target);
+    }
+}
+
+/// <summary>Keeps client.cfg as it was before a test that saves the settings.</summary>
+sealed class SettingsFileGuard : IDisposable
+{
+    private readonly string file = ServerSettings.Default.SettingsFile;
+    private readonly byte[] saved;
+
+    public SettingsFileGuard()
+    {
+        saved = File.Exists(file) ? File.ReadAllBytes(file) : null;
+    }
+
+    public void Dispose()
+    {
+        if (saved != null) File.WriteAllBytes(file, saved); else File.Delete(file);
+    }
+}
+
+static class EventLogReader
+{
+    public const string LOG = "Eureka License Event Log";
+
+    public static List<string> Messages()
+    {
+        return new EventLog(LOG).Entries.Cast<EventLogEntry>().Select(e => e.Message.Trim()).ToList();
+    }
+
+    public static bool WaitFor(string text, int fromIndex, int seconds = 10)
+    {
+        for (int i = 0; i < seconds * 10; i++)
+        {
+            if (Messages().Skip(fromIndex).Any(m => m.Contains(text))) return true;
+            Thread.Sleep(100);
+        }
+        return false;
+    }
+}
+
+/// <summary>The service as OnStart leaves it, with its listeners started as OnStart starts them after the check.</summary>
+sealed class Host
+{
+    private static Host current;
+    private static int nextPort = 18200;
+
+    public LicenseService Service;
+    public LicenseServer Server;
+    public SessionListener Monitor;
+    public int Port;
+    public int MonitorPort;
+
+    public static string CertificateFile
+    {
+        get { return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SerialMaster.bin"); }
+    }
+
+    public static void ApplySettings()
+    {
+        ServerSettings s = ServerSettings.Default;
+        s.NetworkInterface = "lo";
+        s.Address = "127.0.0.1";
+        s.CertificateFile = CertificateFile;
+        s.Language = "English (US)";
+        s.SerialType = "nw";
+        s.Timeout = "30";
+        s.TimeoutKA = "30";
+        s.EuMasterPassword = "master";
+        s.LicensePath = string.Empty;
+    }
+
+    public static Host Get()
+    {
+        if (current == null)
+        {
+            current = new Host();
+        }
+        return current;
+    }
+
+    public static void Drop()
+    {
+        current = null;
+    }
+
+    private Host()
+    {
+        ApplySettings();
+        Port = nextPort++;
+        MonitorPort = nextPort++;
+        ServerSettings.Default.Port = Port.ToString();
+        ServerSettings.Default.MonitorPort = MonitorPort.ToString();
+        Service = new LicenseService();
+        Reflect.Call(Service, "OnStart", new object[] { new string[0] });
+        Server = (LicenseServer)Reflect.Get(Service, "threadedListener");
+        Monitor = new SessionListener("127.0.0.1", MonitorPort.ToString(), CertificateFile, Server);
+        new Thread(Server.Listen) { IsBackground = true }.Start();
+        new Thread(Monitor.Start) { IsBackground = true }.Start();
+        Thread.Sleep(500);
+    }
+}
+
+/// <summary>A client program: TLS over TCP on 127.0.0.1.</summary>
+sealed class Client : IDisposable
+{
+    private readonly TcpClient tcp;
+    private readonly SslStream ssl;
+    private readonly char terminator;
+
+    public Client(int port, SslProtocols protocol, char terminator = '\0')
+    {
+        this.terminator = terminator;
+        tcp = new TcpClient("127.0.0.1", port);
+        ssl = new SslStream(tcp.GetStream(), false, (s, c, ch, e) => true);
+        ssl.AuthenticateAsClient("EurekaLicenseServer", null, protocol, false);
+        ssl.ReadTimeout = 30000;
+    }
+
+    public void Send(string message)
+    {
+        byte[] data = Encoding.ASCII.GetBytes(message);
+        ssl.Write(data, 0, data.Length);
+        ssl.Flush();
+    }
+
+    public string Read()
+    {
+        StringBuilder text = new StringBuilder();
+        byte[] buffer = new byte[4096];
+        do
+        {
+            int n = ssl.Read(buffer, 0, buffer.Length);
+            if (n <= 0) break;
+            text.Append(Encoding.ASCII.GetString(buffer, 0, n));
+        } while (text[text.Length - 1] != terminator);
+        return text.ToString().TrimEnd(terminator);
+    }
+
+    public string Ask(string message)
+    {
+        Send(message);
+        return Read();
+    }
+
+    /// <summary>True when the service has closed the connection.</summary>
+    public bool Dropped()
+    {
+        try
+        {
+            return ssl.Read(new byte[16], 0, 16) <= 0;
+        }
+        catch (Exception)
+        {
+            return true;
+        }
+    }
+
+    public void Dispose()
+    {
+        ssl.Dispose();
+        tcp.Close();
+    }
+}
