@@ -35,8 +35,8 @@ public class SessionTests
 
     static string ConnectionOf(string licence)
     {
-        WaitUntil(() => Status.Instance.Clients.Any(c => c.License != null && c.License.Name == licence));
-        return Status.Instance.Clients.First(c => c.License != null && c.License.Name == licence).Name;
+        WaitUntil(() => Status.Instance.Clients.ToArray().Any(c => c.License != null && c.License.Name == licence));
+        return Status.Instance.Clients.ToArray().First(c => c.License != null && c.License.Name == licence).Name;
     }
 
     [Fact]
@@ -63,7 +63,7 @@ public class SessionTests
                 new[] { "getoem", "getreseller", "getfinaluser", "getresalable", "geteducational", "getserial", "getpid", "getapistatus", "whatever" }.Select(client.Ask));
             client.Send("updatemodules Alpha%bob");
             Assert.Equal("10]Alpha]1]" + name + "]bob]1}11]Beta]1]", client.Ask("hide").Substring(0, ("10]Alpha]1]" + name + "]bob]1}11]Beta]1]").Length));
-            Assert.True(Status.Instance.Clients.Single(c => c.Name == name).Hidden);
+            Assert.True(Status.Instance.Clients.ToArray().Single(c => c.Name == name).Hidden);
 
             other.Dispose();
             WaitUntil(() => lic.ModuleLicenses[1].Available);
@@ -73,7 +73,7 @@ public class SessionTests
             Assert.False(lic.ModuleLicenses[0].Available);
             WaitUntil(() => client.Dropped());
             WaitUntil(() => lic.ModuleLicenses[0].Available);
-            Assert.DoesNotContain(Status.Instance.Clients, c => c.Name == name);
+            Assert.DoesNotContain(Status.Instance.Clients.ToArray(), c => c.Name == name);
         }
     }
 
@@ -122,7 +122,7 @@ public class SessionTests
             Assert.Equal(1, lic.GetModuleByName("CAD").Count);
             Assert.Equal("OOK_ALV", client.Ask("IAM_ALV"));
 
-            string name = Status.Instance.Clients.Single(c => c.Modules.Any(m => m.Name == "CAD")).Name;
+            string name = Status.Instance.Clients.ToArray().Single(c => c.Modules.Any(m => m.Name == "CAD")).Name;
             EurekaWcfServiceClient wcf = new EurekaWcfServiceClient(new InstanceContext(new EurekaCallbackHandler()));
             wcf.ForceReleaseModule(name, "CAD");
             wcf.Abort();
