@@ -1,6 +1,7 @@
 // Stand-in for System.ServiceProcess.ServiceController, the Windows service manager, which Mono lacks.
 // mono-service runs the service: it is Running while the lock file that mono-service keeps for it
-// (/tmp/<name>.exe.lock) names a live process, else Stopped. Start runs mono-service on <name>.exe
+// (/tmp/<name>.exe.lock) names a live process, else Stopped; StartPending in the lock file's first
+// seconds, while OnStart runs (mono-service writes the lock file before it calls OnStart). Start runs mono-service on <name>.exe
 // beside the running program; Stop sends SIGTERM, so that the service's OnStop runs.
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -12,6 +13,7 @@ namespace System.ServiceProcess
     public class ServiceController
     {
         private const string LOCK_SUFFIX = ".exe.lock";
+        private const int START_SECONDS = 3;
 
         private string mServiceName;
         private ServiceControllerStatus mStatus;
@@ -49,7 +51,9 @@ namespace System.ServiceProcess
 
         public void Refresh()
         {
-            mStatus = GetPid() != 0 ? ServiceControllerStatus.Running : ServiceControllerStatus.Stopped;
+            mStatus = GetPid() == 0 ? ServiceControllerStatus.Stopped
+                : DateTime.Now - File.GetLastWriteTime(LockFile) < TimeSpan.FromSeconds(START_SECONDS) ? ServiceControllerStatus.StartPending
+                : ServiceControllerStatus.Running;
         }
 
         public void Start()
