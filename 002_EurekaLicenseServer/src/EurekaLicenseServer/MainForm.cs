@@ -561,7 +561,7 @@ public sealed class MainForm : Form
                 {
                     if (client.Name == treeView1.Nodes[0].Nodes[i].Name)
                         dim = false;
-                    if (client.Hidden)
+                    if (client.Hidden && client.Name == treeView1.Nodes[0].Nodes[i].Name)
                         dim = true;
                 }
                 if (dim)

@@ -13,7 +13,7 @@ internal sealed class DateTimeDisplayConverter : DateTimeConverter
     {
         var dateTime = (DateTime)value;
 
-        if (!dateTime.ToString().Contains("01/01/0001 00:00:00"))
+        if (!dateTime.ToString(CultureInfo.InvariantCulture).Contains("01/01/0001 00:00:00"))
         {
             return ((DateTime)value).ToString();
         }
