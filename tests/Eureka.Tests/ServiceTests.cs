@@ -19,19 +19,13 @@ public class ServiceTests
         get { return Path.Combine(Path.GetTempPath(), "EurekaLicenseService.exe.lock"); }
     }
 
-    static void WaitUntil(Func<bool> condition, int seconds = 20)
-    {
-        for (int i = 0; i < seconds * 10 && !condition(); i++) Thread.Sleep(100);
-        Assert.True(condition());
-    }
-
     [Fact]
     public void Service_starts_refuses_the_licence_and_stops()
     {
         Host.ApplySettings();
         File.WriteAllText("/tmp/eureka-test.lic", "not a licence");
         EurekaLicense.Instance.Serial = EurekaLicenseUtility.GetSerial();
-        int mark = EventLogReader.Messages().Count;
+        int mark = EventLogReader.Count();
         LicenseService service = new LicenseService();
         Assert.Equal("EurekaLicenseService", service.ServiceName);
         try
@@ -45,7 +39,7 @@ public class ServiceTests
             wcf.Abort();
 
             Reflect.Call(service, "OnStop");
-            string[] log = EventLogReader.Messages().Skip(mark).ToArray();
+            string[] log = EventLogReader.Messages(mark).ToArray();
             Assert.Equal(new[] { "Service has started.", "Service endpoints initialized.", "Listening on 127.0.0.1", "License path is not set in the configuration file." }, log.Take(4));
             Assert.Equal(new[] { "Service has started.", "Service endpoints initialized.", "Listening on 127.0.0.1", "Reading license \"/tmp/eureka-test.lic\"...",
                 "License file could not be read.", "Eureka ECM license not found can't proceed correctly.", "Service has stopped.", "Service shutdown." }, log.Skip(4));
@@ -73,10 +67,10 @@ public class ServiceTests
         File.WriteAllText(LockFile, Process.GetCurrentProcess().Id.ToString());
         try
         {
-            int mark = EventLogReader.Messages().Count;
+            int mark = EventLogReader.Count();
             MonitorBase sentinel = new DongleMonitor(host.Service, host.Server);
             new Thread(sentinel.Run) { IsBackground = true }.Start();
-            WaitUntil(() => lic.Locked);
+            Wait.Until(() => lic.Locked);
             sentinel.StopMonitor();
             Assert.False(lic.ModuleLicenses[0].Available);
             Assert.True(EventLogReader.WaitFor("eureka license pool state: in error", mark));
@@ -85,7 +79,7 @@ public class ServiceTests
             lic.UnlockAllLicenses();
             MonitorBase deskey = new DongleMonitor2(host.Service, host.Server);
             new Thread(deskey.Run) { IsBackground = true }.Start();
-            WaitUntil(() => lic.Locked);
+            Wait.Until(() => lic.Locked);
             deskey.StopMonitor();
             Assert.True(EventLogReader.WaitFor("(Dongle altered.)", mark));
         }
@@ -102,10 +96,10 @@ public class ServiceTests
         Host host = Host.Get();
         EurekaLicense lic = Lic.Reset(2);
         Lic.AddLicense(0, "Alpha", new DateTime(2099, 12, 31), "EUREKA_PRO");
-        int mark = EventLogReader.Messages().Count;
+        int mark = EventLogReader.Count();
         MonitorBase worker = new LicenseCheckWorker(host.Service, host.Server);
         new Thread(worker.Run) { IsBackground = true }.Start();
-        WaitUntil(() => lic.Locked);
+        Wait.Until(() => lic.Locked);
         worker.StopMonitor();
         Assert.True(EventLogReader.WaitFor("File could not be validated with Eureka License Server.", mark));
         lic.UnlockAllLicenses();
@@ -122,7 +116,7 @@ public class ServiceTests
         {
             Assert.StartsWith("Available licenses modules:", client.Ask("getmodule Alpha"));
             alpha.Expiration = DateTime.Now.AddDays(-1);
-            int mark = EventLogReader.Messages().Count;
+            int mark = EventLogReader.Count();
             MaintenanceWorker worker = new MaintenanceWorker(host.Service, host.Server);
             Thread thread = new Thread(worker.dm) { IsBackground = true };
             thread.Start();
@@ -130,14 +124,14 @@ public class ServiceTests
             Assert.Equal("MOD_FRL ALL_MODULES", client.Ask("checkping"));
             Assert.False(beta.Available);
             worker.dq();
-            WaitUntil(() => client.Dropped());
+            Wait.Until(() => client.Dropped());
         }
 
         lic = Lic.Reset(1);
         lic.GetEurekaModuleList().Add(new EurekaModule("CAD", 2, DateTime.Now.AddDays(-1)));
         MaintenanceWorker v1 = new MaintenanceWorker(host.Service, host.Server);
         new Thread(v1.dm) { IsBackground = true }.Start();
-        WaitUntil(() => lic.GetModuleByName("CAD").Count == 0);
+        Wait.Until(() => lic.GetModuleByName("CAD").Count == 0);
         v1.dq();
     }
 
@@ -147,7 +141,7 @@ public class ServiceTests
         Host host = Host.Get();
         EurekaLicense lic = Lic.Reset(2);
         lic.LockAllLicenses();
-        int mark = EventLogReader.Messages().Count;
+        int mark = EventLogReader.Count();
         try
         {
             TcpClient tcp = new TcpClient("127.0.0.1", host.Port);

@@ -12,12 +12,6 @@ using Status = EurekaWcfServiceLibrary.EurekaServiceStatus;
 [Collection("Eureka")]
 public class SessionTests
 {
-    static void WaitUntil(Func<bool> condition, int seconds = 25)
-    {
-        for (int i = 0; i < seconds * 10 && !condition(); i++) Thread.Sleep(100);
-        Assert.True(condition());
-    }
-
     static EurekaLicense Licences(int version)
     {
         EurekaLicense lic = Lic.Reset(version);
@@ -35,7 +29,7 @@ public class SessionTests
 
     static string ConnectionOf(string licence)
     {
-        WaitUntil(() => Status.Instance.Clients.ToArray().Any(c => c.License != null && c.License.Name == licence));
+        Wait.Until(() => Status.Instance.Clients.ToArray().Any(c => c.License != null && c.License.Name == licence), 25);
         return Status.Instance.Clients.ToArray().First(c => c.License != null && c.License.Name == licence).Name;
     }
 
@@ -66,14 +60,14 @@ public class SessionTests
             Assert.True(Status.Instance.Clients.ToArray().Single(c => c.Name == name).Hidden);
 
             other.Dispose();
-            WaitUntil(() => lic.ModuleLicenses[1].Available);
+            Wait.Until(() => lic.ModuleLicenses[1].Available, 25);
 
             host.Server.ForceReleaseLicense(name);
             Assert.Equal("MOD_FRL ALL_MODULES", client.Ask("checkping"));
             Assert.False(lic.ModuleLicenses[0].Available);
-            WaitUntil(() => client.Dropped());
-            WaitUntil(() => lic.ModuleLicenses[0].Available);
-            Assert.DoesNotContain(Status.Instance.Clients.ToArray(), c => c.Name == name);
+            Wait.Until(() => client.Dropped(), 25);
+            Wait.Until(() => lic.ModuleLicenses[0].Available, 25);
+            Wait.Until(() => Status.Instance.Clients.ToArray().All(c => c.Name != name), 25);
         }
     }
 
@@ -97,8 +91,8 @@ public class SessionTests
             Assert.Equal("3", client.Ask("getversion"));
 
             client.Send("rmodule");
-            WaitUntil(() => client.Dropped());
-            WaitUntil(() => lic.ModuleLicenses[0].Available);
+            Wait.Until(() => client.Dropped(), 25);
+            Wait.Until(() => lic.ModuleLicenses[0].Available, 25);
             Assert.True(lic.GetEurekaFloatingModuleList()[0].Available);
         }
     }
@@ -170,7 +164,7 @@ public class SessionTests
             {
                 client.Ask("getmodule Alpha");
                 client.Ask("addmodule Scanner");
-                WaitUntil(() => { lock (notified) return notified.Any(s => s.Clients.Any(c => c.License != null && c.FloatingModules.Length == 1)); });
+                Wait.Until(() => { lock (notified) return notified.Any(s => s.Clients.Any(c => c.License != null && c.FloatingModules.Length == 1)); }, 25);
 
                 var status = wcf.GetStatus();
                 var holder = status.Clients.Single(c => c.License != null && c.License.Name == "Alpha");
@@ -182,7 +176,7 @@ public class SessionTests
                 int count;
                 lock (notified) count = notified.Count;
                 wcf.KeepAlive();
-                WaitUntil(() => { lock (notified) return notified.Count > count; });
+                Wait.Until(() => { lock (notified) return notified.Count > count; }, 25);
 
                 using (new SettingsFileGuard())
                 {
@@ -197,9 +191,9 @@ public class SessionTests
                 wcf.ForceReleaseAllModules(holder.Name);
                 Assert.Equal("LIC_FRL", client.Ask("checkping"));
                 wcf.ForceReleaseLicense(holder.Name);
-                WaitUntil(() => client.Dropped());
-                WaitUntil(() => lic.ModuleLicenses[0].Available && lic.GetEurekaFloatingModuleList()[0].Available);
-                WaitUntil(() => { lock (notified) return notified.Last().Clients.All(c => c.Name != holder.Name); });
+                Wait.Until(() => client.Dropped(), 25);
+                Wait.Until(() => lic.ModuleLicenses[0].Available && lic.GetEurekaFloatingModuleList()[0].Available, 25);
+                Wait.Until(() => { lock (notified) return notified.Last().Clients.All(c => c.Name != holder.Name); }, 25);
             }
         }
         finally

@@ -77,20 +77,41 @@ sealed class SettingsFileGuard : IDisposable
     }
 }
 
+static class Wait
+{
+    public static void Until(Func<bool> condition, int seconds = 20)
+    {
+        for (int i = 0; i < seconds * 10 && !condition(); i++) Thread.Sleep(100);
+        Assert.True(condition());
+    }
+}
+
 static class EventLogReader
 {
     public const string LOG = "Eureka License Event Log";
 
-    public static List<string> Messages()
+    public static int Count()
     {
-        return new EventLog(LOG).Entries.Cast<EventLogEntry>().Select(e => e.Message.Trim()).ToList();
+        return new EventLog(LOG).Entries.Count;
+    }
+
+    /// <summary>The messages written from the index on, read one by one rather than the whole log.</summary>
+    public static List<string> Messages(int fromIndex)
+    {
+        EventLogEntryCollection entries = new EventLog(LOG).Entries;
+        List<string> messages = new List<string>();
+        for (int i = fromIndex; i < entries.Count; i++)
+        {
+            messages.Add(entries[i].Message.Trim());
+        }
+        return messages;
     }
 
     public static bool WaitFor(string text, int fromIndex, int seconds = 10)
     {
         for (int i = 0; i < seconds * 10; i++)
         {
-            if (Messages().Skip(fromIndex).Any(m => m.Contains(text))) return true;
+            if (Messages(fromIndex).Any(m => m.Contains(text))) return true;
             Thread.Sleep(100);
         }
         return false;
