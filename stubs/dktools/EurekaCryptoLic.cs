@@ -1,5 +1,6 @@
 // Stand-in for dktools.EurekaCryptoLic, the maker's licence-file cryptography, which can't be had here.
-// It decrypts nothing: LoadEncryptedLicense answers false, GetPlainLicense and GetDecryptedPassword answer empty.
+// It decrypts nothing: LoadEncryptedLicense answers false, GetPlainLicense and GetDecryptedPassword answer null,
+// so no licence loads and no stored password or serial can match what they answer.
 namespace dktools
 {
     public class EurekaCryptoLic
@@ -32,12 +33,12 @@ namespace dktools
 
         public string GetPlainLicense()
         {
-            return string.Empty;
+            return null;
         }
 
         public string GetDecryptedPassword(string password, string masterPassword)
         {
-            return string.Empty;
+            return null;
         }
     }
 }

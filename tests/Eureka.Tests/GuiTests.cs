@@ -30,7 +30,9 @@ sealed class Dialogs
                 }
                 if (dialog == null) return;
                 known.Add(dialog);
-                lock (seen) seen.Add(dialog.GetType().Name + ":" + dialog.Text);
+                // A message box has no title here: its text tells which one it is.
+                string text = dialog.GetType().Name == "MessageBoxForm" ? ":" + Reflect.Get(dialog, "msgbox_text") : "";
+                lock (seen) seen.Add(dialog.GetType().Name + ":" + dialog.Text + text);
                 dialog.BeginInvoke(new Action(() => answer(dialog)));
             }
         }) { IsBackground = true };
@@ -113,12 +115,12 @@ public class GuiTests
 
             Dialogs about = new Dialogs(Dialogs.Ok);
             Reflect.Call(form, "toolStripButton5_Click", null, EventArgs.Empty);
-            Assert.Single(about.Seen());
+            Assert.StartsWith("MessageBoxForm::Eureka License Server V.", Assert.Single(about.Seen()));
 
             ServerSettings.Default.LicensePath = string.Empty;
             Dialogs offer = new Dialogs(Dialogs.Cancel);
             Reflect.Call(form, "startWorker_DoWork", null, null);
-            Assert.Single(offer.Seen());
+            Assert.Equal("MessageBoxForm::Server Settings were not defined.\nOpen Server Settings?", Assert.Single(offer.Seen()).Replace("\r", ""));
             Pump(() => events.Items.Cast<ListViewItem>().Any(i => i.Text.EndsWith("FAULT - Could not start service due missing Server Settings")));
         }
         finally
@@ -139,7 +141,7 @@ public class GuiTests
         MainForm form = OpenMainForm();
         using (Client holder = new Client(host.Port, SslProtocols.Tls))
         using (Client hidden = new Client(host.Port, SslProtocols.Tls))
-        using (new SettingsFileGuard())
+        using (new FileGuard(ServerSettings.Default.SettingsFile))
         {
             try
             {
@@ -165,7 +167,7 @@ public class GuiTests
 
                 Dialogs unavailable = new Dialogs(Dialogs.Ok);
                 Reflect.Call(form, "changeLicenseName", licences.Nodes[0]);
-                Assert.Single(unavailable.Seen());
+                Assert.Equal("MessageBoxForm::This license is unavailable for changes", Assert.Single(unavailable.Seen()));
                 Assert.Equal("Alpha", lic.ModuleLicenses[0].Name);
 
                 LicenseKeyEntryForm empty = new LicenseKeyEntryForm("Beta");
@@ -173,13 +175,13 @@ public class GuiTests
                 ((TextBox)Reflect.Get(empty, "textProjectName")).Text = " ";
                 Dialogs refused = new Dialogs(Dialogs.Ok);
                 Reflect.Call(empty, "ConfirmEntry");
-                Assert.Single(refused.Seen());
+                Assert.Equal("MessageBoxForm::Please enter a client name.", Assert.Single(refused.Seen()));
                 Assert.NotEqual(DialogResult.OK, empty.DialogResult);
                 empty.Dispose();
 
                 Dialogs rename = new Dialogs(Dialogs.Enter("Front desk"));
                 Reflect.Call(form, "changeLicenseName", licences.Nodes[1]);
-                Assert.Single(rename.Seen());
+                Assert.Equal("LicenseKeyEntryForm:Enter client name", Assert.Single(rename.Seen()));
                 Assert.Equal("Front desk", lic.ModuleLicenses[1].Name);
                 ServerSettings.Default.Aliases.Clear();
                 Reflect.Call(form, "treeView_KeyDown", null, new KeyEventArgs(Keys.F5));
@@ -187,7 +189,7 @@ public class GuiTests
 
                 Dialogs release = new Dialogs(Dialogs.Ok);
                 Reflect.Call(form, "releaseModules", client);
-                Assert.Single(release.Seen());
+                Assert.Equal("MessageBoxForm::Release all client's modules?", Assert.Single(release.Seen()));
                 Assert.Equal("MOD_FRL ALL_MODULES", holder.Ask("checkping"));
             }
             finally
@@ -202,8 +204,6 @@ public class GuiTests
     [Fact]
     public void Password_set_in_the_gui_reaches_the_service_and_the_licence_information()
     {
-        string passwords = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "EurekaSip", "id.txt");
-        byte[] saved = File.Exists(passwords) ? File.ReadAllBytes(passwords) : null;
         Host host = Host.Get();
         EurekaLicense lic = Lic.Reset(2);
         Lic.AddLicense(0, "Alpha", new DateTime(2099, 12, 31), "EUREKA_PRO");
@@ -211,6 +211,7 @@ public class GuiTests
         Action<EurekaLicenseServer.EurekaServiceReference.EurekaServiceStatus> previous = EurekaCallbackHandler.StatusChanged;
         MainForm form = OpenMainForm();
         using (Client holder = new Client(host.Port, SslProtocols.Tls))
+        using (new FileGuard(FileGuard.Passwords))
         {
             try
             {
@@ -223,7 +224,7 @@ public class GuiTests
 
                 Dialogs insert = new Dialogs(Dialogs.Enter("secret"), Dialogs.Ok);
                 Reflect.Call(form, "insertPasswdToolStripButton_Click", null, EventArgs.Empty);
-                Assert.Equal(2, insert.Seen().Count);
+                Assert.Equal(new[] { "PasswordEntryForm:Enter password", "MessageBoxForm::Password inserted! The Service needs to be restarted, do it now?" }, insert.Seen());
                 Assert.Equal("WaitForStatus", holder.Ask("getapistatus"));
                 Assert.Equal(EurekaLicenseUtility.KEY_NONTEMP_ANSWER, EurekaLicenseUtility.requestPassword("guid-0"));
                 Assert.EndsWith("]0}", host.Server.GetModuleStatus().TrimEnd('|'));
@@ -241,7 +242,7 @@ public class GuiTests
 
                 Dialogs html = new Dialogs(Dialogs.Ok);
                 Reflect.Call(form, "requestHtmlPage_Click", null, EventArgs.Empty);
-                Assert.Single(html.Seen());
+                Assert.Equal("MessageBoxForm::Request type changed to HTTP! The Service needs to be restarted, do it now?", Assert.Single(html.Seen()));
                 Assert.Equal("", holder.Ask("getapistatus"));
             }
             finally
@@ -249,7 +250,6 @@ public class GuiTests
                 EurekaCallbackHandler.StatusChanged = previous;
                 ((System.ServiceModel.ICommunicationObject)Reflect.Get(form, "wcfClient")).Abort();
                 form.Dispose();
-                if (saved != null) File.WriteAllBytes(passwords, saved); else File.Delete(passwords);
             }
         }
     }
@@ -257,7 +257,7 @@ public class GuiTests
     [Fact]
     public void Server_settings_dialog_shows_and_saves_every_field()
     {
-        using (new SettingsFileGuard())
+        using (new FileGuard(ServerSettings.Default.SettingsFile))
         {
             Host.ApplySettings();
             ServerSettings.Default.Port = "18030";
@@ -271,7 +271,7 @@ public class GuiTests
 
             Dialogs serial = new Dialogs(Dialogs.Ok);
             Field<Button>(form, "generateHandshakeButton").PerformClick();
-            Assert.Single(serial.Seen());
+            Assert.Equal("MessageBoxForm::" + Field<TextBox>(form, "addressTextBox").Text, Assert.Single(serial.Seen()));
 
             Field<TextBox>(form, "portTextBox").Text = "18500";
             Reflect.Call(form, "OnCancelClick", null, EventArgs.Empty);
@@ -299,7 +299,7 @@ public class GuiTests
 
             Dialogs save = new Dialogs(Dialogs.Ok, Dialogs.Ok);
             Reflect.Call(form, "OnSaveClick", null, EventArgs.Empty);
-            Assert.Equal(2, save.Seen().Count);
+            Assert.Equal(new[] { "MessageBoxForm::The handshake could not be generated.", "MessageBoxForm::Eureka Settings was saved, please restart the EurekaLicenseServer Service" }, save.Seen());
             ServerSettings r = new ServerSettings();
             r.Load();
             Assert.Equal(new object[] { networkInterface, address, "18500", "18501", "40", "50", "/tmp/eureka-other.lic", "4Tune", "English (US)", true, "proxy.local", "3128", "bob", "pp", "m2", false, Host.CertificateFile },

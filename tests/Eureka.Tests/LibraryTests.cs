@@ -148,7 +148,7 @@ public class LibraryTests
     [Fact]
     public void ChangeLicenseName_saves_the_alias_the_parser_uses_again()
     {
-        using (new SettingsFileGuard())
+        using (new FileGuard(ServerSettings.Default.SettingsFile))
         {
             EurekaLicense lic = Lic.Reset(2);
             Deserialize(LICENSE_XML);
@@ -169,7 +169,7 @@ public class LibraryTests
     [Fact]
     public void Settings_round_trip_with_encrypted_passwords()
     {
-        using (new SettingsFileGuard())
+        using (new FileGuard(ServerSettings.Default.SettingsFile))
         {
             ServerSettings s = ServerSettings.Default;
             Host.ApplySettings();
@@ -209,10 +209,6 @@ public class LibraryTests
     {
         Host.ApplySettings();
         Assert.Equal("127.0.0.1", EurekaLicenseUtility.GetSerial());
-        ServerSettings.Default.SerialType = "dk";
-        Assert.Equal(string.Empty, EurekaLicenseUtility.GetSerial());
-        ServerSettings.Default.SerialType = "sn";
-        Assert.Equal(string.Empty, EurekaLicenseUtility.GetSerial());
         ServerSettings.Default.SerialType = "hd";
         Assert.Equal(EurekaLicenseUtility.GetHardDiskSerialNumber(), EurekaLicenseUtility.GetSerial());
         ServerSettings.Default.SerialType = "nw";

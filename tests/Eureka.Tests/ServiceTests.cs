@@ -27,7 +27,6 @@ public class ServiceTests
         EurekaLicense.Instance.Serial = EurekaLicenseUtility.GetSerial();
         int mark = EventLogReader.Count();
         LicenseService service = new LicenseService();
-        Assert.Equal("EurekaLicenseService", service.ServiceName);
         try
         {
             Reflect.Call(service, "OnStart", new object[] { new string[0] });

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Security.Authentication;
 using System.ServiceModel;
@@ -86,7 +87,13 @@ public class SessionTests
             string name = ConnectionOf("Alpha");
             Assert.Equal("7]Scanner]1]" + name + "]Unknown}|", client.Ask("checkdongle"));
             Assert.StartsWith("10]Alpha]1]" + name + "]Unknown]1}", client.Ask("getexpire"));
-            Assert.Equal(new[] { "FALSE", "D1", "C1", "" }, new[] { "getadmin", "getendealer", "getencust", "getserialstatus xyz" }.Select(client.Ask));
+            Assert.Equal(new[] { "FALSE", "D1", "C1" }, new[] { "getadmin", "getendealer", "getencust" }.Select(client.Ask));
+            using (new FileGuard(FileGuard.Passwords))
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(FileGuard.Passwords));
+                File.WriteAllText(FileGuard.Passwords, "guid-0=" + Environment.NewLine);
+                Assert.Equal(new[] { "", "" }, new[] { "getserialstatus xyz", "getserialstatus" }.Select(client.Ask));
+            }
             client.Send("loginformation SERIAL-9");
             Assert.Equal("3", client.Ask("getversion"));
 
@@ -178,7 +185,7 @@ public class SessionTests
                 wcf.KeepAlive();
                 Wait.Until(() => { lock (notified) return notified.Count > count; }, 25);
 
-                using (new SettingsFileGuard())
+                using (new FileGuard(ServerSettings.Default.SettingsFile))
                 {
                     wcf.ChangeLicenseName(1, "Front desk");
                     Assert.Equal("Front desk", lic.ModuleLicenses[1].Name);

@@ -60,14 +60,17 @@ static class Reflect
     }
 }
 
-/// <summary>Keeps client.cfg as it was before a test that saves the settings.</summary>
-sealed class SettingsFileGuard : IDisposable
+/// <summary>Keeps a file (client.cfg, the password file) as it was before a test that writes it.</summary>
+sealed class FileGuard : IDisposable
 {
-    private readonly string file = ServerSettings.Default.SettingsFile;
+    public static readonly string Passwords = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "EurekaSip", "id.txt");
+
+    private readonly string file;
     private readonly byte[] saved;
 
-    public SettingsFileGuard()
+    public FileGuard(string file)
     {
+        this.file = file;
         saved = File.Exists(file) ? File.ReadAllBytes(file) : null;
     }
 
