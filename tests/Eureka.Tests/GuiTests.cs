@@ -120,7 +120,7 @@ public class GuiTests
             ServerSettings.Default.LicensePath = string.Empty;
             Dialogs offer = new Dialogs(Dialogs.Cancel);
             Reflect.Call(form, "startWorker_DoWork", null, null);
-            Assert.Equal("MessageBoxForm::Server Settings were not defined.\nOpen Server Settings?", Assert.Single(offer.Seen()).Replace("\r", ""));
+            Assert.Equal("MessageBoxForm::Server Settings were not defined.\r\nOpen Server Settings?", Assert.Single(offer.Seen()));
             Pump(() => events.Items.Cast<ListViewItem>().Any(i => i.Text.EndsWith("FAULT - Could not start service due missing Server Settings")));
         }
         finally
