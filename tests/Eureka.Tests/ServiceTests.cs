@@ -70,17 +70,17 @@ public class ServiceTests
             MonitorBase sentinel = new DongleMonitor(host.Service, host.Server);
             new Thread(sentinel.Run) { IsBackground = true }.Start();
             Wait.Until(() => lic.Locked);
-            sentinel.StopMonitor();
             Assert.False(lic.ModuleLicenses[0].Available);
             Assert.True(EventLogReader.WaitFor("eureka license pool state: in error", mark));
             Assert.True(EventLogReader.WaitFor("All licenses have been locked.", mark));
+            sentinel.StopMonitor();
 
             lic.UnlockAllLicenses();
             MonitorBase deskey = new DongleMonitor2(host.Service, host.Server);
             new Thread(deskey.Run) { IsBackground = true }.Start();
             Wait.Until(() => lic.Locked);
-            deskey.StopMonitor();
             Assert.True(EventLogReader.WaitFor("(Dongle altered.)", mark));
+            deskey.StopMonitor();
         }
         finally
         {
