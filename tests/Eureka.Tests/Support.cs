@@ -105,7 +105,17 @@ static class EventLogReader
         List<string> messages = new List<string>();
         for (int i = fromIndex; i < entries.Count; i++)
         {
-            messages.Add(entries[i].Message.Trim());
+            EventLogEntry entry;
+            try
+            {
+                entry = entries[i];
+            }
+            catch (Exception)
+            {
+                // Mono counts an entry once its file exists, before the writer has filled it: read it at the next poll.
+                break;
+            }
+            messages.Add(entry.Message.Trim());
         }
         return messages;
     }
