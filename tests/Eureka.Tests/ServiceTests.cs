@@ -68,19 +68,21 @@ public class ServiceTests
         {
             int mark = EventLogReader.Count();
             MonitorBase sentinel = new DongleMonitor(host.Service, host.Server);
-            new Thread(sentinel.Run) { IsBackground = true }.Start();
+            Thread thread = new Thread(sentinel.Run) { IsBackground = true };
+            thread.Start();
             Wait.Until(() => lic.Locked);
             Assert.False(lic.ModuleLicenses[0].Available);
             Assert.True(EventLogReader.WaitFor("eureka license pool state: in error", mark));
             Assert.True(EventLogReader.WaitFor("All licenses have been locked.", mark));
-            sentinel.StopMonitor();
+            Wait.Stop(thread, sentinel.StopMonitor);
 
             lic.UnlockAllLicenses();
             MonitorBase deskey = new DongleMonitor2(host.Service, host.Server);
-            new Thread(deskey.Run) { IsBackground = true }.Start();
+            thread = new Thread(deskey.Run) { IsBackground = true };
+            thread.Start();
             Wait.Until(() => lic.Locked);
             Assert.True(EventLogReader.WaitFor("(Dongle altered.)", mark));
-            deskey.StopMonitor();
+            Wait.Stop(thread, deskey.StopMonitor);
         }
         finally
         {
@@ -97,10 +99,11 @@ public class ServiceTests
         Lic.AddLicense(0, "Alpha", new DateTime(2099, 12, 31), "EUREKA_PRO");
         int mark = EventLogReader.Count();
         MonitorBase worker = new LicenseCheckWorker(host.Service, host.Server);
-        new Thread(worker.Run) { IsBackground = true }.Start();
+        Thread thread = new Thread(worker.Run) { IsBackground = true };
+        thread.Start();
         Wait.Until(() => lic.Locked);
-        worker.StopMonitor();
         Assert.True(EventLogReader.WaitFor("File could not be validated with Eureka License Server.", mark));
+        Wait.Stop(thread, worker.StopMonitor);
         lic.UnlockAllLicenses();
     }
 
@@ -122,16 +125,17 @@ public class ServiceTests
             Assert.True(EventLogReader.WaitFor("Module Alpha expired", mark));
             Assert.Equal("MOD_FRL ALL_MODULES", client.Ask("checkping"));
             Assert.False(beta.Available);
-            worker.dq();
+            Wait.Stop(thread, worker.dq);
             Wait.Until(() => client.Dropped());
         }
 
         lic = Lic.Reset(1);
         lic.GetEurekaModuleList().Add(new EurekaModule("CAD", 2, DateTime.Now.AddDays(-1)));
         MaintenanceWorker v1 = new MaintenanceWorker(host.Service, host.Server);
-        new Thread(v1.dm) { IsBackground = true }.Start();
+        Thread v1Thread = new Thread(v1.dm) { IsBackground = true };
+        v1Thread.Start();
         Wait.Until(() => lic.GetModuleByName("CAD").Count == 0);
-        v1.dq();
+        Wait.Stop(v1Thread, v1.dq);
     }
 
     [Fact]

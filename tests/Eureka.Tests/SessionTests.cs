@@ -218,8 +218,10 @@ public class SessionTests
         int port = host.MonitorPort + 100;
         LicenseServer server = new LicenseServer("127.0.0.1", port.ToString(), Host.CertificateFile, host.Service);
         SessionListener monitors = new SessionListener("127.0.0.1", (port + 1).ToString(), Host.CertificateFile, server);
-        new Thread(server.Listen) { IsBackground = true }.Start();
-        new Thread(monitors.Start) { IsBackground = true }.Start();
+        Thread listening = new Thread(server.Listen) { IsBackground = true };
+        Thread monitoring = new Thread(monitors.Start) { IsBackground = true };
+        listening.Start();
+        monitoring.Start();
         Thread.Sleep(500);
         using (Client client = new Client(port, SslProtocols.Tls))
         using (Client monitor = new Client(port + 1, SslProtocols.Tls, '|'))
@@ -232,6 +234,7 @@ public class SessionTests
             Assert.True(monitor.Dropped());
             Assert.True(lic.ModuleLicenses[0].Available);
             Assert.Throws<System.Net.Sockets.SocketException>(() => new System.Net.Sockets.TcpClient("127.0.0.1", port));
+            Assert.True(listening.Join(10000) && monitoring.Join(10000));
         }
     }
 }

@@ -7,14 +7,24 @@ using System.Net.Security;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Security.Authentication;
+using System.ServiceModel;
 using System.Text;
 using System.Threading;
 using EurekaLicenseLibrary;
+using EurekaLicenseServer.EurekaServiceReference;
 using Xunit;
 
 [CollectionDefinition("Eureka", DisableParallelization = true)]
-public class EurekaCollection
+public class EurekaCollection : ICollectionFixture<EurekaCollection.Shutdown>
 {
+    /// <summary>Once every test has run, stops the service the tests started, so that none of its threads is left when the run ends.</summary>
+    public sealed class Shutdown : IDisposable
+    {
+        public void Dispose()
+        {
+            Host.Drop();
+        }
+    }
 }
 
 /// <summary>Behind the licence check: the licence is set through EurekaLicense's own members.</summary>
@@ -87,6 +97,17 @@ static class Wait
         for (int i = 0; i < seconds * 10 && !condition(); i++) Thread.Sleep(100);
         Assert.True(condition());
     }
+
+    /// <summary>
+    /// Stops a service loop with its own stop method, which aborts its thread, and waits for the thread to end. The abort
+    /// is sent only while the loop waits: under Mono 6.8 on arm64 an abort that lands in running code can crash the process.
+    /// </summary>
+    public static void Stop(Thread thread, Action stop)
+    {
+        Until(() => (thread.ThreadState & System.Threading.ThreadState.WaitSleepJoin) != 0);
+        stop();
+        Assert.True(thread.Join(10000));
+    }
 }
 
 static class EventLogReader
@@ -142,6 +163,9 @@ sealed class Host
     public SessionListener Monitor;
     public int Port;
     public int MonitorPort;
+    private Thread listening;
+    private Thread monitoring;
+    private EurekaWcfServiceClient subscriber;
 
     public static string CertificateFile
     {
@@ -168,12 +192,34 @@ sealed class Host
         {
             current = new Host();
         }
+        current.Subscribe();
         return current;
     }
 
+    /// <summary>Stops the listeners and drops their clients, as OnStop does, and waits for the listeners' threads to end.</summary>
     public static void Drop()
     {
+        if (current == null) return;
+        current.Server.Stop();
+        current.Monitor.Stop();
+        Assert.True(current.listening.Join(10000) && current.monitoring.Join(10000));
+        current.subscriber.Abort();
         current = null;
+    }
+
+    /// <summary>
+    /// Keeps a subscriber on the service's WCF endpoint, as the manager GUI does while it runs. Without one, NotifyStatus
+    /// throws a NullReferenceException (no OperationContext) on the session threads; a session thread that another thread
+    /// aborts at that moment crashes Mono 6.8 (the exception is made while the abort is pending).
+    /// </summary>
+    private void Subscribe()
+    {
+        if (subscriber == null || subscriber.State != CommunicationState.Opened && subscriber.State != CommunicationState.Created)
+        {
+            if (subscriber != null) subscriber.Abort();
+            subscriber = new EurekaWcfServiceClient(new InstanceContext(new EurekaCallbackHandler()));
+        }
+        subscriber.SubscribeClient();
     }
 
     private Host()
@@ -187,8 +233,10 @@ sealed class Host
         Reflect.Call(Service, "OnStart", new object[] { new string[0] });
         Server = (LicenseServer)Reflect.Get(Service, "threadedListener");
         Monitor = new SessionListener("127.0.0.1", MonitorPort.ToString(), CertificateFile, Server);
-        new Thread(Server.Listen) { IsBackground = true }.Start();
-        new Thread(Monitor.Start) { IsBackground = true }.Start();
+        listening = new Thread(Server.Listen) { IsBackground = true };
+        monitoring = new Thread(Monitor.Start) { IsBackground = true };
+        listening.Start();
+        monitoring.Start();
         Thread.Sleep(500);
     }
 }
