@@ -201,6 +201,12 @@ public class LibraryTests
             r = new ServerSettings();
             r.Load();
             Assert.Equal("4448", r.MonitorPort);
+
+            new ServerSettings().Save();
+            r = new ServerSettings();
+            r.Load();
+            Assert.Equal(new[] { "", "", "" }, new[] { r.NetworkInterface, r.Language, r.LicensePath });
+            Assert.False(r.CheckSettings());
         }
     }
 
@@ -224,8 +230,10 @@ public class LibraryTests
         Logger.Info("test", "not written");
         Assert.Equal(before, File.Exists(Logger.LogFile) ? new FileInfo(Logger.LogFile).Length : 0);
         ServerSettings.Default.EnableLog = true;
-        Logger.Info("test", "written line");
-        Assert.Contains("[TRACE][TEST][written line]", File.ReadAllText(Logger.LogFile));
+        string line = "written line " + Guid.NewGuid();
+        Logger.Info("test", line);
+        Logger.Info("test", "next line");
+        Assert.Contains("[TRACE][TEST][" + line + "]\r\n[", File.ReadAllText(Logger.LogFile));
     }
 
     [Fact]

@@ -60,7 +60,7 @@ namespace EurekaLicenseLibrary
         } 
         public static void Warning(string who, string txt)
         {
-            Log("ERR", who, txt);
+            Log("WARN", who, txt);
 
         }
         public static void Error(string who, string txt)
@@ -77,8 +77,7 @@ namespace EurekaLicenseLibrary
                     {
                         string logtime = DateTime.Now.ToString();
                         string logID = "[" + logtime + "][" + tag.ToUpper() + "][" + who.ToUpper() + "][" + txt + "]";
-  	                    File.AppendAllText(LogFile, ServerSettings.Default.EnableLog.ToString());
-  	                    File.AppendAllText(LogFile, logID);
+  	                    File.AppendAllText(LogFile, logID + "\r\n");
                     }
                     catch (Exception e)
                     {

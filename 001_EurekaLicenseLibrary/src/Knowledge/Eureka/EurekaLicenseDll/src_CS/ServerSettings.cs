@@ -381,7 +381,7 @@ namespace EurekaLicenseLibrary
 
                                     {
 
-                                        xtr.Read();
+                                        if (!xtr.IsEmptyElement) xtr.Read();
 
                                         _address = xtr.Value;
 
@@ -393,7 +393,7 @@ namespace EurekaLicenseLibrary
 
                                     {
 
-                                        xtr.Read();
+                                        if (!xtr.IsEmptyElement) xtr.Read();
 
                                         _port = xtr.Value;
 
@@ -405,7 +405,7 @@ namespace EurekaLicenseLibrary
 
                                     {
 
-                                        xtr.Read();
+                                        if (!xtr.IsEmptyElement) xtr.Read();
 
                                         String port = xtr.Value;
 
@@ -443,7 +443,7 @@ namespace EurekaLicenseLibrary
 
                                     {
 
-                                        xtr.Read();
+                                        if (!xtr.IsEmptyElement) xtr.Read();
 
                                         _certificateFile = xtr.Value.Trim();
 
@@ -455,7 +455,7 @@ namespace EurekaLicenseLibrary
 
                                     {
 
-                                        xtr.Read();
+                                        if (!xtr.IsEmptyElement) xtr.Read();
 
                                         _timeout = xtr.Value;
 
@@ -467,7 +467,7 @@ namespace EurekaLicenseLibrary
 
                                     {
 
-                                        xtr.Read();
+                                        if (!xtr.IsEmptyElement) xtr.Read();
 
                                         _networkInterface = xtr.Value;
 
@@ -479,7 +479,7 @@ namespace EurekaLicenseLibrary
 
                                     {
 
-                                        xtr.Read();
+                                        if (!xtr.IsEmptyElement) xtr.Read();
 
                                         _licensePath = xtr.Value;
 
@@ -491,7 +491,7 @@ namespace EurekaLicenseLibrary
 
                                     {
 
-                                        xtr.Read();
+                                        if (!xtr.IsEmptyElement) xtr.Read();
 
                                         _language = xtr.Value;
 
@@ -503,7 +503,7 @@ namespace EurekaLicenseLibrary
 
                                     {
 
-                                        xtr.Read();
+                                        if (!xtr.IsEmptyElement) xtr.Read();
 
                                         _serialType = xtr.Value;
 
@@ -515,7 +515,7 @@ namespace EurekaLicenseLibrary
 
                                     {
 
-                                        xtr.Read();
+                                        if (!xtr.IsEmptyElement) xtr.Read();
 
                                         _proxyAddress = xtr.Value;
 
@@ -527,7 +527,7 @@ namespace EurekaLicenseLibrary
 
                                     {
 
-                                        xtr.Read();
+                                        if (!xtr.IsEmptyElement) xtr.Read();
 
                                         _proxyPort = xtr.Value;
 
@@ -539,7 +539,7 @@ namespace EurekaLicenseLibrary
 
                                     {
 
-                                        xtr.Read();
+                                        if (!xtr.IsEmptyElement) xtr.Read();
 
                                         _proxyUsername = xtr.Value;
 
@@ -551,7 +551,7 @@ namespace EurekaLicenseLibrary
 
                                     {
 
-                                        xtr.Read();
+                                        if (!xtr.IsEmptyElement) xtr.Read();
 
                                         String pPass = String.Empty;
 
@@ -595,7 +595,7 @@ namespace EurekaLicenseLibrary
 
                                     {
 
-                                        xtr.Read();
+                                        if (!xtr.IsEmptyElement) xtr.Read();
 
                                         if ((!bool.TryParse(xtr.Value, out _trace)))
 
@@ -613,7 +613,7 @@ namespace EurekaLicenseLibrary
 
                                     {
 
-                                        xtr.Read();
+                                        if (!xtr.IsEmptyElement) xtr.Read();
 
                                         if ((!bool.TryParse(xtr.Value, out _localhost)))
 
@@ -631,7 +631,7 @@ namespace EurekaLicenseLibrary
 
                                     {
 
-                                        xtr.Read();
+                                        if (!xtr.IsEmptyElement) xtr.Read();
 
                                         _wcfAddress = xtr.Value;
 
@@ -643,7 +643,7 @@ namespace EurekaLicenseLibrary
 
                                     {
 
-                                        xtr.Read();
+                                        if (!xtr.IsEmptyElement) xtr.Read();
 
                                         _wcfPort = xtr.Value;
 
@@ -655,7 +655,7 @@ namespace EurekaLicenseLibrary
 
                                     {
 
-                                        xtr.Read();
+                                        if (!xtr.IsEmptyElement) xtr.Read();
 
                                         String pPass = String.Empty;
 
@@ -673,7 +673,7 @@ namespace EurekaLicenseLibrary
 
                                     {
 
-                                        xtr.Read();
+                                        if (!xtr.IsEmptyElement) xtr.Read();
 
                                         _timeoutKA = xtr.Value;
 
@@ -685,7 +685,7 @@ namespace EurekaLicenseLibrary
 
                                     {
 
-                                        xtr.Read();
+                                        if (!xtr.IsEmptyElement) xtr.Read();
 
                                         if ((!bool.TryParse(xtr.Value, out _useProxy)))
 
@@ -703,7 +703,7 @@ namespace EurekaLicenseLibrary
 
                                     {
 
-                                        xtr.Read();
+                                        if (!xtr.IsEmptyElement) xtr.Read();
 
                                         if ((!bool.TryParse(xtr.Value, out _enableLog)))
 
@@ -731,7 +731,7 @@ namespace EurekaLicenseLibrary
 
             {
 
-
+                Logger.Error("ServerSettings", ex.Message);
 
             }
 
