@@ -303,6 +303,7 @@ public sealed class ServerSettingsForm : Form
 			licensePathTextBox.Text = openFileDialog.FileName;
 			licenseChanged = true;
 		}
+		openFileDialog.Dispose();
 	}
 
 	private void GenerateHandshake()
@@ -372,6 +373,7 @@ public sealed class ServerSettingsForm : Form
 		saveFileDialog.Filter = "Archives (*.zip)|*.zip";
 		saveFileDialog.ShowDialog();
 		string fileName = saveFileDialog.FileName;
+		saveFileDialog.Dispose();
 		if (string.IsNullOrEmpty(fileName))
 		{
 			return;

@@ -118,14 +118,42 @@ public class GuiTests
             Assert.StartsWith("MessageBoxForm::Eureka License Server V.", Assert.Single(about.Seen()));
 
             ServerSettings.Default.LicensePath = string.Empty;
-            Dialogs offer = new Dialogs(Dialogs.Cancel);
-            Reflect.Call(form, "startWorker_DoWork", null, null);
-            Assert.Equal("MessageBoxForm::Server Settings were not defined.\r\nOpen Server Settings?", Assert.Single(offer.Seen()));
+            int offerThread = 0;
+            Dialogs offer = new Dialogs(f => { offerThread = Thread.CurrentThread.ManagedThreadId; Dialogs.Cancel(f); });
+            Reflect.Call(form, "toolStripButton1_Click", null, EventArgs.Empty);
             Pump(() => events.Items.Cast<ListViewItem>().Any(i => i.Text.EndsWith("FAULT - Could not start service due missing Server Settings")));
+            Assert.Equal("MessageBoxForm::Server Settings were not defined.\r\nOpen Server Settings?", Assert.Single(offer.Seen()));
+            Assert.Equal(Thread.CurrentThread.ManagedThreadId, offerThread);
         }
         finally
         {
             form.Dispose();
+        }
+    }
+
+    [Fact]
+    public void Main_window_opens_whole_when_its_event_source_cannot_be_created()
+    {
+        // The service has made the log; the manager's own source can't be made beside it (a file stands in its place).
+        string eventLog = Environment.GetEnvironmentVariable("MONO_EVENTLOG_TYPE");
+        string store = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+        Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", "local:" + store);
+        EventLog.CreateEventSource("Eureka License Service", EventLogReader.LOG);
+        File.WriteAllText(Path.Combine(store, EventLogReader.LOG, "Eureka License Server"), "");
+        Dialogs refused = new Dialogs(Dialogs.Ok, Dialogs.Ok);
+        MainForm form = null;
+        try
+        {
+            form = OpenMainForm();
+            Assert.StartsWith("MessageBoxForm::", refused.Seen().First());
+            Assert.True(Field<ToolStripButton>(form, "toolStripButton1").Enabled);
+            Assert.Equal("Clients:", Field<TreeView>(form, "treeView1").Nodes["rootNode"].Text);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", eventLog);
+            if (form != null) form.Dispose();
+            Directory.Delete(store, true);
         }
     }
 

@@ -68,11 +68,18 @@ public sealed class MainForm : Form
             Thread.CurrentThread.CurrentCulture = CultureInfo.CreateSpecificCulture("en-US");
             Thread.CurrentThread.CurrentUICulture = CultureInfo.CreateSpecificCulture("en-US");
 
-            bool logExistent = EventLog.Exists("Eureka License Event Log");
-            bool sourceExistent = EventLog.SourceExists("Eureka License Server");
+            try
+            {
+                bool logExistent = EventLog.Exists("Eureka License Event Log");
+                bool sourceExistent = EventLog.SourceExists("Eureka License Server");
 
-            if (!logExistent || !sourceExistent)
-                EventLog.CreateEventSource("Eureka License Server", "Eureka License Event Log");
+                if (!logExistent || !sourceExistent)
+                    EventLog.CreateEventSource("Eureka License Server", "Eureka License Event Log");
+            }
+            catch (Exception er)
+            {
+                MessageBox.Show(er.Message);
+            }
 
             SetUILanguage();
             InitializeComponent();
@@ -227,6 +234,8 @@ public sealed class MainForm : Form
 
             if (serviceController.Status != ServiceControllerStatus.Stopped)
             {
+                if (keepAliveTimer != null)
+                    keepAliveTimer.Dispose();
                 keepAliveTimer = new System.Threading.Timer(keepAliveCallback, null, 0, 5000);
                 serviceController.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(10));
             }
@@ -249,7 +258,7 @@ public sealed class MainForm : Form
 
     private void startWorker_DoWork(object s, DoWorkEventArgs e)
     {
-        CheckServerSettings();
+        Invoke(new UiInvoker(CheckServerSettings));
         if (!ServerSettings.Default.CheckSettings())
         {
             LogLicenseEvent("FAULT - Could not start service due missing Server Settings");
@@ -266,6 +275,8 @@ public sealed class MainForm : Form
                     serviceController.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(10));
                 serviceController.Start();
                 serviceController.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(60));
+                if (keepAliveTimer != null)
+                    keepAliveTimer.Dispose();
                 keepAliveTimer = new System.Threading.Timer(keepAliveCallback, null, 0, 5000);
             }
             serviceRunning = true;
@@ -316,6 +327,8 @@ public sealed class MainForm : Form
         notifyIcon1.ContextMenu.MenuItems[2].Enabled = false;
         notifyIcon1.ContextMenu.MenuItems[3].Enabled = true;
 
+        if (notifyIcon1.Icon != null)
+            notifyIcon1.Icon.Dispose();
         notifyIcon1.Icon = new Icon("Eureka_stop.ico");
 
         treeView1.Nodes[0].Nodes.Clear();
@@ -348,6 +361,8 @@ public sealed class MainForm : Form
         notifyIcon1.ContextMenu.MenuItems[1].Enabled = true;
         notifyIcon1.ContextMenu.MenuItems[2].Enabled = true;
         notifyIcon1.ContextMenu.MenuItems[3].Enabled = true;
+        if (notifyIcon1.Icon != null)
+            notifyIcon1.Icon.Dispose();
         notifyIcon1.Icon = new Icon("EurekaLicenseServer.ico");
 
         Cursor = Cursors.Default;
@@ -359,6 +374,7 @@ public sealed class MainForm : Form
         try
         {
             callbackHandler = new EurekaCallbackHandler();
+            EurekaCallbackHandler.StatusChanged -= new Action<EurekaServiceStatus>(UpdateStatus);
             EurekaCallbackHandler.StatusChanged += new Action<EurekaServiceStatus>(UpdateStatus);
             InstanceContext instanceContext = new InstanceContext(callbackHandler);
             wcfClient = new EurekaWcfServiceClient(instanceContext);
@@ -1105,7 +1121,7 @@ public sealed class MainForm : Form
         else if (language == "Español")
             Thread.CurrentThread.CurrentUICulture = new CultureInfo("es-ES");
         else
-            Thread.CurrentThread.CurrentUICulture = new CultureInfo("pt-BR");
+            Thread.CurrentThread.CurrentUICulture = new CultureInfo("en-US");
 
         LocalizedText.SetUiCulture(Thread.CurrentThread.CurrentUICulture);
     }

@@ -35,7 +35,7 @@ internal static class SingleInstanceGuard
 
         if (runningInstance != null)
         {
-            ShowWindow(runningInstance.MainWindowHandle, 5);
+            ShowWindow(runningInstance.MainWindowHandle, 9);
 
             SetForegroundWindow(runningInstance.MainWindowHandle);
 
