@@ -40,7 +40,7 @@ public class SessionTests
         Host host = Host.Get();
         EurekaLicense lic = Licences(2);
         using (Client client = new Client(host.Port, SslProtocols.Tls))
-        using (Client other = new Client(host.Port, SslProtocols.Tls))
+        using (Client other = new Client(host.Port, SslProtocols.Tls12))
         {
             Assert.Equal("2", client.Ask("getversion"));
             Assert.Equal("ServiceDisabled", client.Ask("checkping"));
@@ -139,18 +139,18 @@ public class SessionTests
         EurekaLicense lic = Licences(2);
         lic.GetEurekaFloatingModuleList().Clear();
         using (Client client = new Client(host.Port, SslProtocols.Tls))
-        using (Client monitor = new Client(host.MonitorPort, SslProtocols.Tls, '|'))
+        using (Client monitor = new Client(host.MonitorPort, SslProtocols.Tls12, '|'))
         {
             client.Ask("getmodule Beta");
             string name = ConnectionOf("Beta");
-            Assert.Equal("10]Alpha]0]None}11]Beta]1]" + name + "}", monitor.Ask("FLOATINGLICENSE"));
+            Assert.Equal("10]Alpha]0]None]}11]Beta]1]" + name + "]}", monitor.Ask("FLOATINGLICENSE"));
             Assert.Equal("Empty", monitor.Ask("FMS"));
             Assert.Equal("Error", monitor.Ask("FORCERELEASE wrong " + name));
             Assert.Equal("ServiceDisabled", client.Ask("checkping"));
             Assert.Equal("succeed", monitor.Ask("FORCERELEASE master " + name));
             Assert.Equal("MOD_FRL ALL_MODULES", client.Ask("checkping"));
             lic.LockAllLicenses();
-            Assert.Equal("10]Alpha]Locked]None}11]Beta]Locked]" + name + "}", monitor.Ask("FLOATINGLICENSE"));
+            Assert.Equal("10]Alpha]Locked]None]}11]Beta]Locked]" + name + "]}", monitor.Ask("FLOATINGLICENSE"));
             lic.UnlockAllLicenses();
         }
     }
@@ -223,6 +223,23 @@ public class SessionTests
         listening.Start();
         monitoring.Start();
         Thread.Sleep(500);
+
+        // The listener is held in its log line for a first client while a second one connects and drops at once.
+        object logLock = typeof(Logger).GetField("_lock", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null);
+        int mark = EventLogReader.Count();
+        using (System.Net.Sockets.TcpClient first = new System.Net.Sockets.TcpClient())
+        {
+            lock (logLock)
+            {
+                first.Connect("127.0.0.1", port);
+                Assert.True(EventLogReader.WaitFor("client connected, waiting for authentication", mark));
+                System.Net.Sockets.TcpClient dropped = new System.Net.Sockets.TcpClient("127.0.0.1", port);
+                dropped.LingerState = new System.Net.Sockets.LingerOption(true, 0);
+                dropped.Close();
+            }
+        }
+        Wait.Until(() => server.GetClients().Count == 0);
+
         using (Client client = new Client(port, SslProtocols.Tls))
         using (Client monitor = new Client(port + 1, SslProtocols.Tls, '|'))
         {

@@ -253,8 +253,8 @@ sealed class Client : IDisposable
         this.terminator = terminator;
         tcp = new TcpClient("127.0.0.1", port);
         ssl = new SslStream(tcp.GetStream(), false, (s, c, ch, e) => true);
-        ssl.AuthenticateAsClient("EurekaLicenseServer", null, protocol, false);
         ssl.ReadTimeout = 30000;
+        ssl.AuthenticateAsClient("EurekaLicenseServer", null, protocol, false);
     }
 
     public void Send(string message)

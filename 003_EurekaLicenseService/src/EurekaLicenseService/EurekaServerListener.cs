@@ -54,62 +54,67 @@ namespace EurekaLicenseService
                 while (true)
                 {
                     TcpClient client = mTCPListener.AcceptTcpClient();
-
-
-					if (!mLicense.Locked)
-					{
-						EurekaServerWorker worker = null;
+                    try
+                    {
+						if (!mLicense.Locked)
+						{
+							EurekaServerWorker worker = null;
 						
-						if (mLicense.Version == 1)
-						{
-							worker = new EurekaServerWorkerV1(client, mServerCertificate, this, mService);
-						}
-						else if (mLicense.Version == 2)
-						{
-							worker = new EurekaServerWorkerV2(client, mServerCertificate, this, mService);
-						}
-						else if (mLicense.Version == 3)
-						{
-							worker = new EurekaServerWorkerV3(client, mServerCertificate, this, mService);
-						}
-						if( worker != null) 
-						{
-							i++;
-							LogMessage(worker.Name + " : New client");
-							mWorkerList.Add(worker);
-							//add this client to wcf service list
-                            mEurekaServiceStatus.AddClient(worker.EurekaClient);
-                            Thread ts = new Thread(worker.DoWork);
-                            ts.Name = i.ToString();
-							ts.Start();
-
-
-							//notify a service change in wcf service
-							if (mService != null)
-								if (mService.WcfServiceInstance != null)
-									mService.WcfServiceInstance.NotifyStatus();
-
-						}
-					} 
-					else
-					{
-						if (client != null)
-						{
-							string clientName = NetUtility.GetClientHostName(client) + " [" + NetUtility.GetClientIpAddress(client) + 
-								" : " + NetUtility.GetClientPort(client) + "]";
-
-							LogMessage(clientName + " : Cannot obtain license because it is locked");
-
-							try
+							if (mLicense.Version == 1)
 							{
-								client.Close();
+								worker = new EurekaServerWorkerV1(client, mServerCertificate, this, mService);
 							}
-							catch (System.Exception e)
+							else if (mLicense.Version == 2)
 							{
-								Logger.Trace("service", e);
+								worker = new EurekaServerWorkerV2(client, mServerCertificate, this, mService);
 							}
-						}
-					} 
+							else if (mLicense.Version == 3)
+							{
+								worker = new EurekaServerWorkerV3(client, mServerCertificate, this, mService);
+							}
+							if( worker != null) 
+							{
+								i++;
+								LogMessage(worker.Name + " : New client");
+								mWorkerList.Add(worker);
+								//add this client to wcf service list
+                                mEurekaServiceStatus.AddClient(worker.EurekaClient);
+                                Thread ts = new Thread(worker.DoWork);
+                                ts.Name = i.ToString();
+								ts.Start();
+
+
+								//notify a service change in wcf service
+								if (mService != null)
+									if (mService.WcfServiceInstance != null)
+										mService.WcfServiceInstance.NotifyStatus();
+
+							}
+						} 
+						else
+						{
+							if (client != null)
+							{
+								string clientName = NetUtility.GetClientHostName(client) + " [" + NetUtility.GetClientIpAddress(client) + 
+									" : " + NetUtility.GetClientPort(client) + "]";
+
+								LogMessage(clientName + " : Cannot obtain license because it is locked");
+
+								try
+								{
+									client.Close();
+								}
+								catch (System.Exception e)
+								{
+									Logger.Trace("service", e);
+								}
+							}
+						} 
+                    }
+                    catch (Exception ex)
+                    {
+                        Logger.Trace("service", ex);
+                    }
                 }
             }
             catch (System.InvalidOperationException e)
@@ -156,7 +161,7 @@ namespace EurekaLicenseService
             if (mWorkerList.Remove(w))
             {
                 mEurekaServiceStatus.RemoveClient(w.EurekaClient);
-                mService.WcfServiceInstance.NotifyStatus();
+                NotifyStatus();
 
                 if (w != null)
                     if (w.EurekaClient != null)

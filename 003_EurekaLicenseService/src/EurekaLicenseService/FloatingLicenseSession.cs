@@ -173,9 +173,10 @@ public sealed class FloatingLicenseSession : ClientConnectionBase
                         {
                             SendMessage(StringCrypto.de(-128660061));
 
-                            pingTimer =
-                                new System.Threading.Timer(new System.Threading.TimerCallback(Ping),
-                                null, 15000, System.Threading.Timeout.Infinite);
+                            if (pingTimer == null)
+                                pingTimer =
+                                    new System.Threading.Timer(new System.Threading.TimerCallback(Ping),
+                                    null, 15000, System.Threading.Timeout.Infinite);
                         }
                         break;
                     case "getdays":

@@ -61,7 +61,7 @@ public sealed class LicenseSession : ClientConnectionBase
         sslStream = new SslStream(tcpClient.GetStream(), false);
         try
         {
-            sslStream.AuthenticateAsServer(certificate, false, SslProtocols.Tls, true);
+            sslStream.AuthenticateAsServer(certificate, false, SslProtocols.None, true);
 
             sslStream.ReadTimeout = (-1);
             sslStream.WriteTimeout = (-1);
@@ -119,9 +119,10 @@ public sealed class LicenseSession : ClientConnectionBase
                         {
                             SendMessage(StringCrypto.de(-128659895));
 
-                            pingTimer =
-                                new System.Threading.Timer(new System.Threading.TimerCallback(Ping),
-                                null, 15000, System.Threading.Timeout.Infinite);
+                            if (pingTimer == null)
+                                pingTimer =
+                                    new System.Threading.Timer(new System.Threading.TimerCallback(Ping),
+                                    null, 15000, System.Threading.Timeout.Infinite);
                         }
                         break;
                     case "getdays":

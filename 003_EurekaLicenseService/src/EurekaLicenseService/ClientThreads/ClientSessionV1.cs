@@ -50,7 +50,7 @@ public class ClientSessionV1 : ClientConnectionBase
         try
         {
             // The server name must match the name on the server certificate
-            sslStream.AuthenticateAsServer(certificate, false, SslProtocols.Tls, true);
+            sslStream.AuthenticateAsServer(certificate, false, SslProtocols.None, true);
 
             sslStream.ReadTimeout = -1;
             sslStream.WriteTimeout = -1;

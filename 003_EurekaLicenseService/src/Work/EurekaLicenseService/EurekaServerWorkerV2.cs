@@ -25,6 +25,10 @@ namespace EurekaLicenseService
         // Richiesta password per utente
         private string requestPassword(string guid)
         {
+            if (!System.IO.File.Exists(dataFilePath))
+            {
+                return "";
+            }
             string[] data = System.IO.File.ReadAllLines(dataFilePath);
             if (data.Length == 0)
             {
@@ -53,7 +57,7 @@ namespace EurekaLicenseService
             try
             {
                 // The server name must match the name on the server certificate
-                mSslStream.AuthenticateAsServer(mServerCertificate, false, SslProtocols.Tls, true);
+                mSslStream.AuthenticateAsServer(mServerCertificate, false, SslProtocols.None, true);
 
                 mSslStream.ReadTimeout = -1;
                 mSslStream.WriteTimeout = -1;
@@ -120,7 +124,8 @@ namespace EurekaLicenseService
                             if (mbForceRelease)
                             {
                                 SendMessage("MOD_FRL ALL_MODULES");
-                                mReleaseTimer = new Timer(ReleaseLicenseTimer, null, RELEASE_TIMEOUT, Timeout.Infinite);
+                                if (mReleaseTimer == null)
+                                    mReleaseTimer = new Timer(ReleaseLicenseTimer, null, RELEASE_TIMEOUT, Timeout.Infinite);
                                 break;
                             }
                             SendMessage("OOK_ALV");

@@ -49,10 +49,17 @@ namespace EurekaLicenseService
                 while (true)
                 {
                     TcpClient c = mTCPListener.AcceptTcpClient();
-                    EurekaServerMonitorWorker w = new EurekaServerMonitorWorker(c, mServerCertificate, this);
-                    Thread t = new Thread(w.DoWork);
-                    t.Name = (threadCounter++).ToString();
-                    t.Start();
+                    try
+                    {
+                        EurekaServerMonitorWorker w = new EurekaServerMonitorWorker(c, mServerCertificate, this);
+                        Thread t = new Thread(w.DoWork);
+                        t.Name = (threadCounter++).ToString();
+                        t.Start();
+                    }
+                    catch (Exception ex)
+                    {
+                        Logger.Trace("service",ex);
+                    }
                 }
             }
             catch (InvalidOperationException exc)
@@ -74,7 +81,9 @@ namespace EurekaLicenseService
         }
         public void StopServer()
         {
-            List<EurekaServerMonitorWorker> list = new List<EurekaServerMonitorWorker>(mWorkerList);
+            List<EurekaServerMonitorWorker> list;
+            lock (mWorkerList)
+                list = new List<EurekaServerMonitorWorker>(mWorkerList);
 
             foreach (EurekaServerMonitorWorker w in list)
             {
@@ -85,7 +94,8 @@ namespace EurekaLicenseService
         }
         public void RemoveWorker(EurekaServerMonitorWorker w)
         {
-            mWorkerList.Remove(w);
+            lock (mWorkerList)
+                mWorkerList.Remove(w);
         }
 
         private EurekaServerMonitorWorker FindWorker(string client)
@@ -115,6 +125,7 @@ namespace EurekaLicenseService
                 result += mLicense.Locked ? "locked" : (l.Available ? "true" : "false"); 
                 result += ";"; 
                 result += GetUserClientHostname(l.IDX.ToString());
+                result += ";";
                 result += l.UserName;
                 result += "\n";
             }

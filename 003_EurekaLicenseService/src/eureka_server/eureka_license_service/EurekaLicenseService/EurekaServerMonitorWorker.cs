@@ -41,7 +41,7 @@ namespace EurekaLicenseService
             mSslStream = new SslStream(mClient.GetStream(), false);
             try
             {
-                mSslStream.AuthenticateAsServer(mServerCertificate, false, System.Security.Authentication.SslProtocols.Tls, true);
+                mSslStream.AuthenticateAsServer(mServerCertificate, false, System.Security.Authentication.SslProtocols.None, true);
                 mSslStream.ReadTimeout = -1;
                 mSslStream.WriteTimeout = -1;
                 Logger.Info("service",Name + " : New Eureka License Monitor");
@@ -64,7 +64,7 @@ namespace EurekaLicenseService
                             SendMessage(mServer.GetLicensesInfo());
                             break;
                         case "MNT_FLT":
-                            String mFltResult = mServer.GetLicensesInfo();
+                            String mFltResult = mServer.GetFloatingModuleInfo();
                             Logger.Info("MESSAGE FROM MONITOR FLT", mFltResult);
                             SendMessage(mServer.GetFloatingModuleInfo());
                             break;

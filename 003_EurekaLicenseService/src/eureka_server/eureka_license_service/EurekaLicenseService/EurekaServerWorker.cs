@@ -256,7 +256,7 @@ namespace EurekaLicenseService
             mSslStream = new SslStream(mClient.GetStream(), false);
             try
             {
-                mSslStream.AuthenticateAsServer(mServerCertificate, false, System.Security.Authentication.SslProtocols.Tls, true);
+                mSslStream.AuthenticateAsServer(mServerCertificate, false, System.Security.Authentication.SslProtocols.None, true);
                 mSslStream.ReadTimeout = -1;
                 mSslStream.WriteTimeout = -1;
 
@@ -320,7 +320,8 @@ namespace EurekaLicenseService
                             else
                             {
                                 SendMessage("LIC_FRL");
-                                mReleaseTimer = new Timer(ReleaseLicenseTimer, null, RELEASE_TIMEOUT, Timeout.Infinite);
+                                if (mReleaseTimer == null)
+                                    mReleaseTimer = new Timer(ReleaseLicenseTimer, null, RELEASE_TIMEOUT, Timeout.Infinite);
                             }
                             break;
                         case "LIC_EXP":

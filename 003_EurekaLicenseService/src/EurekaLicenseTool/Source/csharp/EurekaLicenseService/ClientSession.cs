@@ -64,7 +64,7 @@ public sealed class ClientSession
         sslStream = new SslStream(client.GetStream(), false);
         try
         {
-            sslStream.AuthenticateAsServer(certificate, false, SslProtocols.Tls, true);
+            sslStream.AuthenticateAsServer(certificate, false, SslProtocols.None, true);
 
             sslStream.ReadTimeout = -1;
             sslStream.WriteTimeout = -1;

@@ -65,61 +65,67 @@ public sealed class LicenseServer : IEurekaServerListener
             while (true)
             {
                 TcpClient client = _serverListener.AcceptTcpClient();
-
-                if (!eulicense.Locked)
+                try
                 {
-                    ClientConnectionBase clientThread = null;
-                    if(eulicense.Version == 1)
-                        clientThread = new ClientSessionV1(client, _serverCertificate, this, _svc);
-                    else if(eulicense.Version == 2)
-                        clientThread = new LicenseSession(client, _serverCertificate, this, _svc);
-                    else if(eulicense.Version == 3)
-                        clientThread = new FloatingLicenseSession(client, _serverCertificate, this, _svc);
-
-                    if (clientThread != null)
+                    if (!eulicense.Locked)
                     {
-                        i++;
-                        Log(clientThread.GetConnectionInfo() + " : client connected, waiting for authentication");
-                        _clientList.Add(clientThread);
+                        ClientConnectionBase clientThread = null;
+                        if(eulicense.Version == 1)
+                            clientThread = new ClientSessionV1(client, _serverCertificate, this, _svc);
+                        else if(eulicense.Version == 2)
+                            clientThread = new LicenseSession(client, _serverCertificate, this, _svc);
+                        else if(eulicense.Version == 3)
+                            clientThread = new FloatingLicenseSession(client, _serverCertificate, this, _svc);
 
-                        svcStatus.AddClient(clientThread.GetWcfClient());
-
-                        Thread thClient = new Thread(new ThreadStart(clientThread.Disconnect));
-                        thClient.Name = i.ToString();
-                        thClient.Start();
-
-                        // Notify to client list changed
-                        if (_svc != null)
+                        if (clientThread != null)
                         {
-                            if (_svc.GetWcfService() != null)
+                            i++;
+                            Log(clientThread.GetConnectionInfo() + " : client connected, waiting for authentication");
+                            _clientList.Add(clientThread);
+
+                            svcStatus.AddClient(clientThread.GetWcfClient());
+
+                            Thread thClient = new Thread(new ThreadStart(clientThread.Disconnect));
+                            thClient.Name = i.ToString();
+                            thClient.Start();
+
+                            // Notify to client list changed
+                            if (_svc != null)
                             {
-                                _svc.GetWcfService().NotifyStatus();
+                                if (_svc.GetWcfService() != null)
+                                {
+                                    _svc.GetWcfService().NotifyStatus();
+                                }
+                            }
+                        }
+                    }else
+                    {
+                        if (client != null)
+                        {
+                            string _s01 = NetUtility.GetClientHostName(client);
+                            string _s02 = " [";
+                            string _s03 = NetUtility.GetClientIpAddress(client);
+                            string _s04 = ":";
+                            string _s05 = NetUtility.GetClientPort(client);
+                            string _s06 = "]";
+                            string _clientMsg = _s01 + _s02 + _s03 + _s04 + _s05 + _s06;
+
+                            Log(_clientMsg + " : refused to client, license has been locked");
+
+                            try
+                            {
+                                client.Close();
+                            }
+                            catch (Exception e)
+                            {
+                                Logger.Trace(Logger.LOG_GROUP_SYSTEM, e);
                             }
                         }
                     }
-                }else
+                }
+                catch (Exception ex)
                 {
-                    if (client != null)
-                    {
-                        string _s01 = NetUtility.GetClientHostName(client);
-                        string _s02 = " [";
-                        string _s03 = NetUtility.GetClientIpAddress(client);
-                        string _s04 = ":";
-                        string _s05 = NetUtility.GetClientPort(client);
-                        string _s06 = "]";
-                        string _clientMsg = _s01 + _s02 + _s03 + _s04 + _s05 + _s06;
-
-                        Log(_clientMsg + " : refused to client, license has been locked");
-
-                        try
-                        {
-                            client.Close();
-                        }
-                        catch (Exception e)
-                        {
-                            Logger.Trace(Logger.LOG_GROUP_SYSTEM, e);
-                        }
-                    }
+                    Logger.Trace(Logger.LOG_GROUP_SYSTEM, ex);
                 }
             }
         }
@@ -170,7 +176,7 @@ public sealed class LicenseServer : IEurekaServerListener
         if (_clientList.Remove(me))
         {
             svcStatus.RemoveClient(me.GetWcfClient());
-            _svc.GetWcfService().NotifyStatus();
+            NotifyStatusChanged();
 
             if (me != null && me.GetWcfClient() != null && me.GetWcfClient().License != null)
             {

@@ -43,6 +43,7 @@ public static class ServiceControlNative
         IntPtr serviceHandle = OpenService(scManagerHandle, svc.ServiceName, SERVICE_QUERY_CONFIG | SERVICE_CHANGE_CONFIG);
         if (serviceHandle == IntPtr.Zero)
         {
+            CloseServiceHandle(scManagerHandle);
             throw new ExternalException("Open Service Error");
         }
 
@@ -52,6 +53,8 @@ public static class ServiceControlNative
         {
             int nError = Marshal.GetLastWin32Error();
             Win32Exception win32Exception = new Win32Exception(nError);
+            CloseServiceHandle(serviceHandle);
+            CloseServiceHandle(scManagerHandle);
             throw new ExternalException("Could not change service start type: " + win32Exception.Message);
         }
 

@@ -53,13 +53,20 @@ public sealed class SessionListener
             while (true)
             {
                 TcpClient client = _serverListener.AcceptTcpClient();
+                try
+                {
+                    ClientSession clientSession = new ClientSession(client, _serverCertificate, this);
+                    lock (_clientList)
+                        _clientList.Add(clientSession);
 
-                ClientSession clientSession = new ClientSession(client, _serverCertificate, this);
-                _clientList.Add(clientSession);
-
-                Thread clientThread = new Thread(new ThreadStart(clientSession.Run));
-                clientThread.Name = (i++).ToString();
-                clientThread.Start();
+                    Thread clientThread = new Thread(new ThreadStart(clientSession.Run));
+                    clientThread.Name = (i++).ToString();
+                    clientThread.Start();
+                }
+                catch (Exception ex)
+                {
+                    Logger.Trace(Logger.LOG_GROUP_SYSTEM, ex);
+                }
             }
 
         }
@@ -79,7 +86,9 @@ public sealed class SessionListener
 
     public void Stop()
     {
-        List<ClientSession> lst = new List<ClientSession>(_clientList);
+        List<ClientSession> lst;
+        lock (_clientList)
+            lst = new List<ClientSession>(_clientList);
         foreach (ClientSession cp in lst)
         {
             cp.Disconnect();
@@ -92,7 +101,8 @@ public sealed class SessionListener
 
     public void RemoveSession(ClientSession clientSession)
     {
-        _clientList.Remove(clientSession);
+        lock (_clientList)
+            _clientList.Remove(clientSession);
     }
 
     public List<ClientSession> GetSessions()
@@ -118,6 +128,7 @@ public sealed class SessionListener
             returnValue += (eulicense.Locked ? "Locked" : (eml.Available ? "0" : "1")); // floating license availability, if locked by usb, all license unavailable
             returnValue += "]"; // split char
             returnValue += GetClientNameByLicenseId(eml.IDX.ToString()); // client hostname
+            returnValue += "]"; // split char
             returnValue += eml.UserName;  // client username
             returnValue += "}"; // delimiter to list next floating license's info.
         }
