@@ -245,8 +245,19 @@ public class SessionTests
         {
             client.Ask("getmodule Alpha");
             monitor.Ask("FMS");
-            server.Stop();
-            monitors.Stop();
+            // The stop aborts each session thread, which the closed stream wakes into its log line. The log's lock is held
+            // while the threads end, so that the abort lands while they wait for it and not in the log file's write, where
+            // Mono leaves the file open and no later entry of the run is written. A thread that the abort reached before its
+            // log line waits for the lock in its abort handler: it has its abort already and is let go after a while.
+            List<Thread> sessions = server.GetClients().Select(c => (Thread)Reflect.Get(c, "workerThread"))
+                .Concat(monitors.GetSessions().Select(s => (Thread)Reflect.Get(s, "sessionThread"))).ToList();
+            lock (logLock)
+            {
+                server.Stop();
+                monitors.Stop();
+                sessions.ForEach(t => t.Join(2000));
+            }
+            Assert.True(sessions.All(t => t.Join(10000)));
             Assert.True(client.Dropped());
             Assert.True(monitor.Dropped());
             Assert.True(lic.ModuleLicenses[0].Available);
