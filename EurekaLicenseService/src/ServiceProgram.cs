@@ -49,7 +49,7 @@ internal static class ServiceProgram
 
                             ServiceControlNative.SetServiceStartMode(controller, ServiceStartMode.Automatic);
 
-                            EurekaLicenseLibrary.Logger.Log(Logger.LOG_EVENT_SERVICE, Logger.LOG_CATEGOTY_NONE, "Eureka license service has been installed as auto-starting type.");
+                            EurekaLicenseLibrary.Logger.Log(Logger.LOG_EVENT_SERVICE, Logger.LOG_CATEGORY_NONE, "Eureka license service has been installed as auto-starting type.");
                             Console.WriteLine("Eureka license service has been installed as auto-starting type.");
                             break;
                         }
@@ -60,7 +60,7 @@ internal static class ServiceProgram
                                 ManagedInstallerClass.InstallHelper(new string[] { "/u", Assembly.GetExecutingAssembly().Location });
                             }
 
-                            EurekaLicenseLibrary.Logger.Log(Logger.LOG_EVENT_SERVICE, Logger.LOG_CATEGOTY_NONE, "Eureka license service has been installed as manual-starting type.");
+                            EurekaLicenseLibrary.Logger.Log(Logger.LOG_EVENT_SERVICE, Logger.LOG_CATEGORY_NONE, "Eureka license service has been installed as manual-starting type.");
                             Console.WriteLine("Eureka license service has been installed as manual-starting type.");
                             break;
                         }
@@ -68,7 +68,7 @@ internal static class ServiceProgram
             }
             catch (Exception ex)
             {
-                Logger.Log(Logger.LOG_EVENT_EXCEPTION, Logger.LOG_CATEGOTY_NONE, ex.Message);
+                Logger.Log(Logger.LOG_EVENT_EXCEPTION, Logger.LOG_CATEGORY_NONE, ex.Message);
                 Console.WriteLine("Exception has occurred : " + ex.Message);
             }
         }

@@ -86,9 +86,9 @@ namespace EurekaLicenseLibrary
 	        string available = string.Empty;
 	        lock (lockObj)
 	        {
-	            foreach (EurekaModuleLicense liccense in mModuleLicenses)
+	            foreach (EurekaModuleLicense license in mModuleLicenses)
 	            {
-	                available += liccense.Name;
+	                available += license.Name;
 	                available += ";";
 	            }
 	        }
@@ -100,12 +100,12 @@ namespace EurekaLicenseLibrary
 	    {
 	        lock (lockObj)
 	        {
-	            foreach (EurekaModuleLicense liccense in mModuleLicenses)
+	            foreach (EurekaModuleLicense license in mModuleLicenses)
 	            {
-	                if (liccense.Name == modlic)
+	                if (license.Name == modlic)
 	                {
 	                    string available = string.Empty;
-	                    foreach (EurekaModule module in liccense.Modules)
+	                    foreach (EurekaModule module in license.Modules)
 	                    {
 	                        if (module.Count > 0)
 	                        {

@@ -8,11 +8,11 @@ namespace EurekaLicenseLibrary
         public const string LOG_GROUP_SYSTEM = "system";
         public const string LOG_EVENT_SERVICE = "service";
         public const string LOG_EVENT_EXCEPTION = "exception";
-        public const string LOG_CATEGOTY_NONE = "none";
+        public const string LOG_CATEGORY_NONE = "none";
 
         static string _cmnFolder = Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData);
         static string _parentFolder = "EurekaSip";
-        static string _sip = "sip.log";
+        static string _traceFile = "sip.log";
         static string _logFile = "sipdbg.log";
 
         static object _lock = new object();
@@ -35,7 +35,7 @@ namespace EurekaLicenseLibrary
             }
         }
 
-        static string XTrace()
+        static string TraceFile()
         {
             string cmnApp = Path.Combine(_cmnFolder, _parentFolder);
             if (!Directory.Exists(cmnApp))
@@ -43,7 +43,7 @@ namespace EurekaLicenseLibrary
                 Directory.CreateDirectory(cmnApp);
             }
 
-            cmnApp = Path.Combine(cmnApp, _sip);
+            cmnApp = Path.Combine(cmnApp, _traceFile);
             return (cmnApp);
         }
 
@@ -76,8 +76,8 @@ namespace EurekaLicenseLibrary
                     try
                     {
                         string logtime = DateTime.Now.ToString();
-                        string logID = "[" + logtime + "][" + tag.ToUpper() + "][" + who.ToUpper() + "][" + txt + "]";
-  	                    File.AppendAllText(LogFile, logID + "\r\n");
+                        string logLine = "[" + logtime + "][" + tag.ToUpper() + "][" + who.ToUpper() + "][" + txt + "]";
+  	                    File.AppendAllText(LogFile, logLine + "\r\n");
                     }
                     catch (Exception e)
                     {
@@ -97,12 +97,12 @@ namespace EurekaLicenseLibrary
                         string logtime = DateTime.Now.ToString();
 
                         string strMsg = "[" + logtime + "][" + who.ToUpper() + "]" + e.Message + "\r\n" + e.Source + "\r\n" + e.StackTrace + "\r\n";
-                        File.AppendAllText(XTrace(), strMsg);
+                        File.AppendAllText(TraceFile(), strMsg);
                         if (e.InnerException != null)
                         {
                             Exception ie = e.InnerException;
                             strMsg = "[" + logtime + "][" + who.ToUpper() + "]" + ie.Message + "\r\n" + ie.StackTrace + "\r\n";
-                            File.AppendAllText(XTrace(), strMsg);
+                            File.AppendAllText(TraceFile(), strMsg);
                         }
 
                     }
@@ -123,7 +123,7 @@ namespace EurekaLicenseLibrary
                     {
                         string logtime = DateTime.Now.ToString();
                         string strMsg = "[" + logtime + "][" + who.ToUpper() + "]" + txt + "\r\n";
-                        File.AppendAllText(XTrace(), strMsg);
+                        File.AppendAllText(TraceFile(), strMsg);
                     }
                     catch (Exception e)
                     {

@@ -43,7 +43,7 @@ namespace EurekaLicenseLibrary
         bool _enableLog = true;
 
         string appdata = System.Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
-        string guid = "EurekaLicense";
+        string configurationFolder = "EurekaLicense";
         string filename = "client.cfg";
 
         // Settings for saving passwords securely
@@ -75,21 +75,21 @@ namespace EurekaLicenseLibrary
 
             try
             {
-                string configurationDirectory = Path.Combine(appdata, guid);
+                string configurationDirectory = Path.Combine(appdata, configurationFolder);
 
                 if (!File.Exists(SettingsFile) && !Directory.Exists(configurationDirectory))
                 {
                     Directory.CreateDirectory(configurationDirectory);
                 }
 
-                String convertedEMP = String.Empty;
+                String encryptedProxyPassword = String.Empty;
 
                 if ((_proxyPassword != string.Empty))
-                    convertedEMP = CryptoUtility.EncryptB64(_proxyPassword, entropy, vector);
+                    encryptedProxyPassword = CryptoUtility.EncryptB64(_proxyPassword, entropy, vector);
 
-                String EMPasswordString = String.Empty;
+                String encryptedMasterPassword = String.Empty;
                 if ((_masterPassword != string.Empty))
-                    EMPasswordString = CryptoUtility.EncryptB64(_masterPassword, entropy, vector);
+                    encryptedMasterPassword = CryptoUtility.EncryptB64(_masterPassword, entropy, vector);
 
                 writer = new FileStream(SettingsFile, FileMode.Create);
                 xtw = new XmlTextWriter(writer, Encoding.UTF8);
@@ -126,11 +126,11 @@ namespace EurekaLicenseLibrary
                 xtw.WriteElementString("ProxyAddress", _proxyAddress);
                 xtw.WriteElementString("ProxyPort", _proxyPort);
                 xtw.WriteElementString("ProxyUsername", _proxyUsername);
-                xtw.WriteElementString("ProxyPassword", convertedEMP);
+                xtw.WriteElementString("ProxyPassword", encryptedProxyPassword);
 
                 xtw.WriteElementString("Trace", _trace.ToString());
 
-                xtw.WriteElementString("EMPassword", EMPasswordString);
+                xtw.WriteElementString("EMPassword", encryptedMasterPassword);
                 xtw.WriteElementString("TimeoutKA", _timeoutKA);
                 xtw.WriteElementString("EnableLog", _enableLog.ToString());
 
@@ -380,7 +380,7 @@ namespace EurekaLicenseLibrary
         {
             get
             {
-                string ConfigurationDirectory = Path.Combine(appdata, this.guid);
+                string ConfigurationDirectory = Path.Combine(appdata, this.configurationFolder);
                 ConfigurationDirectory = Path.Combine(ConfigurationDirectory, this.filename);
                 return ConfigurationDirectory;
             }
