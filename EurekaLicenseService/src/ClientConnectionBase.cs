@@ -48,7 +48,7 @@ public abstract class ClientConnectionBase
 
 	#region Virtual methods
 
-	public virtual void Disconnect()
+	public virtual void Run()
 	{
 		
 	}
@@ -63,7 +63,7 @@ public abstract class ClientConnectionBase
 
 	}
 
-	public virtual void SetActive(bool active)
+	public virtual void Disconnect(bool forced)
 	{
 
 	}

@@ -43,7 +43,7 @@ public class ClientSessionV1 : ClientConnectionBase
     /// Create a separate thread in which the single Eureka Client Application will be managed by the Worker.
     /// The Worker will wait users requests to release or request the licenses and it will send messaged to the corresponding modules
     /// </summary>
-    public override void Disconnect()
+    public override void Run()
     {
         workerThread = Thread.CurrentThread;
         sslStream = new SslStream(tcpClient.GetStream(), false);
@@ -123,7 +123,7 @@ public class ClientSessionV1 : ClientConnectionBase
             {
                 Logger.Log("ERROR", "service", ex.InnerException.Message + " on Thread " + Thread.CurrentThread.Name);
             }
-            SetActive(false);
+            Disconnect(false);
         }
         finally
         {
@@ -247,7 +247,7 @@ public class ClientSessionV1 : ClientConnectionBase
         mModules.Clear();
     }
 
-    public override void SetActive(bool forced)
+    public override void Disconnect(bool forced)
     {
         if (forced)
         {

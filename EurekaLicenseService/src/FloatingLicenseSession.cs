@@ -97,7 +97,7 @@ public sealed class FloatingLicenseSession : ClientConnectionBase
     private static string commonDataFolder = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
     private static string companyFolder = Path.Combine(commonDataFolder, ("EurekaSip"));
     private static string apiStatusFile = Path.Combine(companyFolder, ("id.txt"));
-    public override void Disconnect()
+    public override void Run()
     {
         workerThread = Thread.CurrentThread;
         sslStream = new SslStream(tcpClient.GetStream(), false);
@@ -149,7 +149,7 @@ public sealed class FloatingLicenseSession : ClientConnectionBase
                         OnMessageReceived(argument);
                         break;
                     case "rmodule":
-                        SetActive(false);
+                        Disconnect(false);
                         break;
                     case "updatemodules":
                         values = argument.Split('%');
@@ -272,7 +272,7 @@ public sealed class FloatingLicenseSession : ClientConnectionBase
             Logger.Trace(StringCrypto.de(-128662549), e);
             Logger.Trace(StringCrypto.de(-128662549), e.Message);
             LogInfo("Error: " + e.Message);
-            SetActive(false);
+            Disconnect(false);
         }
         finally
         {
@@ -376,7 +376,7 @@ public sealed class FloatingLicenseSession : ClientConnectionBase
         }
     }
 
-    private void RestartPingTimer()
+    private void ReleaseLicenses()
     {
         if (acquiredLicense != null)
         {
@@ -390,7 +390,7 @@ public sealed class FloatingLicenseSession : ClientConnectionBase
     }
     private void Ping(object sender)
     {
-        SetActive(false);
+        Disconnect(false);
     }
 
     public override void Start()
@@ -400,13 +400,13 @@ public sealed class FloatingLicenseSession : ClientConnectionBase
     }
 
 
-    public override void SetActive(bool waiting)
+    public override void Disconnect(bool forced)
 
     {
         if (pingTimer != null)
             pingTimer.Dispose();
 
-        RestartPingTimer();
+        ReleaseLicenses();
 
         sslStream.Close();
         tcpClient.Close();

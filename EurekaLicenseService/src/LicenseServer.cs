@@ -85,7 +85,7 @@ public sealed class LicenseServer : IEurekaServerListener
 
                             svcStatus.AddClient(clientThread.GetWcfClient());
 
-                            Thread thClient = new Thread(new ThreadStart(clientThread.Disconnect));
+                            Thread thClient = new Thread(new ThreadStart(clientThread.Run));
                             thClient.Name = i.ToString();
                             thClient.Start();
 
@@ -102,15 +102,9 @@ public sealed class LicenseServer : IEurekaServerListener
                     {
                         if (client != null)
                         {
-                            string _s01 = NetUtility.GetClientHostName(client);
-                            string _s02 = " [";
-                            string _s03 = NetUtility.GetClientIpAddress(client);
-                            string _s04 = ":";
-                            string _s05 = NetUtility.GetClientPort(client);
-                            string _s06 = "]";
-                            string _clientMsg = _s01 + _s02 + _s03 + _s04 + _s05 + _s06;
+                            string clientInfo = NetUtility.GetClientHostName(client) + " [" + NetUtility.GetClientIpAddress(client) + ":" + NetUtility.GetClientPort(client) + "]";
 
-                            Log(_clientMsg + " : refused to client, license has been locked");
+                            Log(clientInfo + " : refused to client, license has been locked");
 
                             try
                             {
@@ -162,7 +156,7 @@ public sealed class LicenseServer : IEurekaServerListener
         List<ClientConnectionBase> lst = new List<ClientConnectionBase>(_clientList);
         foreach (ClientConnectionBase ct in lst)
         {
-            ct.SetActive(true);
+            ct.Disconnect(true);
         }
 
         if (_serverListener != null && _serverListener.Server != null)
@@ -192,11 +186,11 @@ public sealed class LicenseServer : IEurekaServerListener
         _svc.WriteLog(message, EventLogEntryType.Information);
     }
 
-    private ClientConnectionBase FindClient(string eph)
+    private ClientConnectionBase FindClient(string client)
     {
         foreach (ClientConnectionBase ct in _clientList)
         {
-            if (ct.GetConnectionInfo() == eph)
+            if (ct.GetConnectionInfo() == client)
             {
                 return ct;
             }
@@ -204,18 +198,18 @@ public sealed class LicenseServer : IEurekaServerListener
         return null;
     }
 
-    public void ForceReleaseModule(string eph, string fm_lisense_id)
+    public void ForceReleaseModule(string client, string module)
     {
-        ClientConnectionBase ct = FindClient(eph);
+        ClientConnectionBase ct = FindClient(client);
         if(ct != null)
         {
-            ((ClientSessionV1)ct).ForceReleaseFloatingModule(fm_lisense_id);
+            ((ClientSessionV1)ct).ForceReleaseFloatingModule(module);
         }
     }
 
-    public void ForceReleaseAllModules(string eph)
+    public void ForceReleaseAllModules(string client)
     {
-        ClientConnectionBase ct = FindClient(eph);
+        ClientConnectionBase ct = FindClient(client);
         if (ct != null)
         {
             ct.Start();
@@ -223,9 +217,9 @@ public sealed class LicenseServer : IEurekaServerListener
     }
 
 
-    public void ForceReleaseLicense(string eph)
+    public void ForceReleaseLicense(string client)
     {
-        ClientConnectionBase ct = FindClient(eph);
+        ClientConnectionBase ct = FindClient(client);
         if (ct != null)
         {
             ct.Start();

@@ -55,7 +55,7 @@ public sealed class LicenseSession : ClientConnectionBase
     private static string commonDataFolder = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
     private static string companyFolder = Path.Combine(commonDataFolder, ("EurekaSip"));
     private static string apiStatusFile = Path.Combine(companyFolder, ("id.txt"));
-    public override void Disconnect()
+    public override void Run()
     {
         workerThread = Thread.CurrentThread;
         sslStream = new SslStream(tcpClient.GetStream(), false);
@@ -188,7 +188,7 @@ public sealed class LicenseSession : ClientConnectionBase
         catch (Exception e)
         {
             Logger.Trace(StringCrypto.de(-128662549), e);
-            SetActive(false);
+            Disconnect(false);
         }
         finally
         {
@@ -247,10 +247,10 @@ public sealed class LicenseSession : ClientConnectionBase
     }
     private void Ping(object sender)
     {
-        SetActive(false);
+        Disconnect(false);
     }
 
-    private void RestartPingTimer()
+    private void ReleaseLicenses()
     {
         if (acquiredLicense != null)
         {
@@ -265,12 +265,12 @@ public sealed class LicenseSession : ClientConnectionBase
     }
 
 
-    public override void SetActive(bool waiting)
+    public override void Disconnect(bool forced)
     {
         if (pingTimer != null)
             pingTimer.Dispose();
 
-        RestartPingTimer();
+        ReleaseLicenses();
 
         sslStream.Close();
         tcpClient.Close();
