@@ -549,14 +549,14 @@ public sealed class MainForm : Form
                 {
                     if (treeView1.Nodes[0].Nodes[client.Name] != null)
                     {
-                        TreeNode trdNode = treeView1.Nodes[0].Nodes[client.Name].Nodes[0];
+                        TreeNode licenseNode = treeView1.Nodes[0].Nodes[client.Name].Nodes[0];
                         foreach (EurekaFloatingModuleWcf efw in client.FloatingModules)
                         {
-                            if (!trdNode.Nodes.ContainsKey(efw.Name))
+                            if (!licenseNode.Nodes.ContainsKey(efw.Name))
                             {
                                 TreeNode nodeName = new TreeNode(efw.Name, 11, 11);
                                 nodeName.Name = efw.Name;
-                                trdNode.Nodes.Add(nodeName);
+                                licenseNode.Nodes.Add(nodeName);
                             }
                         }
                     }
@@ -624,10 +624,10 @@ public sealed class MainForm : Form
             else
             if (status.Version >= 2)
             {
-                int ic = 0;
+                int licenseIndex = 0;
                 foreach (EurekaModuleLicenseWcf license in status.ModuleLicenses)
                 {
-                    TreeNodeCollection localtreeView2 = treeView2.Nodes[0].Nodes;
+                    TreeNodeCollection licenseNodes = treeView2.Nodes[0].Nodes;
 
                     string name = license.Name;
                     int image;
@@ -641,9 +641,9 @@ public sealed class MainForm : Form
                         image = license.Available ? 8 : 7;
                     }
 
-                    if (localtreeView2.ContainsKey(ic.ToString()))
+                    if (licenseNodes.ContainsKey(licenseIndex.ToString()))
                     {
-                        TreeNode nodeToEdit = localtreeView2[ic.ToString()];
+                        TreeNode nodeToEdit = licenseNodes[licenseIndex.ToString()];
                         nodeToEdit.Text = name;
                         nodeToEdit.ImageIndex = image;
                         nodeToEdit.SelectedImageIndex = image;
@@ -655,21 +655,21 @@ public sealed class MainForm : Form
                                 String nodeText = module.Name;
                                 int moduleImage = license.Available ? (module.Count > 0 ? 2 : 7) : 7;
 
-                                TreeNode nodeToEditFather;
+                                TreeNode moduleNode;
                                 if (nodeToEdit.Nodes.ContainsKey(module.Name))
                                 {
-                                    nodeToEditFather = nodeToEdit.Nodes[module.Name];
+                                    moduleNode = nodeToEdit.Nodes[module.Name];
                                 }
                                 else
-                                    nodeToEditFather = new TreeNode(nodeText, moduleImage, moduleImage);
+                                    moduleNode = new TreeNode(nodeText, moduleImage, moduleImage);
 
-                                nodeToEditFather.Name = module.Name;
-                                nodeToEditFather.Text = nodeText;
-                                nodeToEditFather.ImageIndex = moduleImage;
-                                nodeToEditFather.SelectedImageIndex = moduleImage;
+                                moduleNode.Name = module.Name;
+                                moduleNode.Text = nodeText;
+                                moduleNode.ImageIndex = moduleImage;
+                                moduleNode.SelectedImageIndex = moduleImage;
 
                                 if (!nodeToEdit.Nodes.ContainsKey(module.Name))
-                                    nodeToEdit.Nodes.Add(nodeToEditFather);
+                                    nodeToEdit.Nodes.Add(moduleNode);
 
                             }
                         }
@@ -678,12 +678,12 @@ public sealed class MainForm : Form
                     {
                         TreeNode nodeToCreate = new TreeNode(name, image, image);
 
-                        nodeToCreate.Name = ic.ToString();
+                        nodeToCreate.Name = licenseIndex.ToString();
                         nodeToCreate.Text = name;
                         nodeToCreate.ImageIndex = image;
                         nodeToCreate.SelectedImageIndex = image;
 
-                        localtreeView2.Add(nodeToCreate);
+                        licenseNodes.Add(nodeToCreate);
                         nodeToCreate.Nodes.Clear();
                         foreach (EurekaModuleWcf module in license.Modules)
                         {
@@ -695,24 +695,24 @@ public sealed class MainForm : Form
                         }
                     }
 
-                    ic++;
+                    licenseIndex++;
                 }
 
-                int if1 = 0;
+                int floatingIndex = 0;
                 if (status.FloatingModules.Length == 0 && treeView2.Nodes.Count == 2)
                 { treeView2.Nodes[1].Remove(); }
                 else if (status.FloatingModules.Length > 0 && treeView2.Nodes.Count == 1)
                 { treeView2.Nodes.Add(new TreeNode("Floating", 3, 3)); }
                 foreach (EurekaFloatingModuleWcf floatingModule in status.FloatingModules)
                 {
-                    TreeNodeCollection localtreeView2 = treeView2.Nodes[1].Nodes;
+                    TreeNodeCollection floatingNodes = treeView2.Nodes[1].Nodes;
 
                     string name = floatingModule.Name;
                     int image = floatingModule.Available ? 12 : 13;
 
-                    if (localtreeView2.ContainsKey(if1.ToString()))
+                    if (floatingNodes.ContainsKey(floatingIndex.ToString()))
                     {
-                        TreeNode nodeToEdit = localtreeView2[if1.ToString()];
+                        TreeNode nodeToEdit = floatingNodes[floatingIndex.ToString()];
                         nodeToEdit.Text = name;
                         nodeToEdit.ImageIndex = image;
                         nodeToEdit.SelectedImageIndex = image;
@@ -721,15 +721,15 @@ public sealed class MainForm : Form
                     {
                         TreeNode nodeToCreate = new TreeNode(name, image, image);
 
-                        nodeToCreate.Name = if1.ToString();
+                        nodeToCreate.Name = floatingIndex.ToString();
                         nodeToCreate.Text = name;
                         nodeToCreate.ImageIndex = image;
                         nodeToCreate.SelectedImageIndex = image;
 
-                        localtreeView2.Add(nodeToCreate);
+                        floatingNodes.Add(nodeToCreate);
                     }
 
-                    if1++;
+                    floatingIndex++;
                 }
             }
 
