@@ -57,9 +57,9 @@ public class ClientSessionV1 : ClientConnectionBase
 
             while (isActive)
             {
-                string encryptedReceived = ReadMessage();
-                string cmd = GetCommand(encryptedReceived);
-                string arg = GetArgument(encryptedReceived);
+                string receivedMessage = ReadMessage();
+                string cmd = GetCommand(receivedMessage);
+                string arg = GetArgument(receivedMessage);
 
                 switch (cmd)
                 {

@@ -109,13 +109,11 @@ public sealed class FloatingLicenseSession : ClientConnectionBase
             string[] values;
 
             //KeepAlive timeout
-        int TimeOutconn = (int.Parse(ServerSettings.Default.TimeoutKA) * 1000);
-        int TimeOutConnv2 = (int.Parse(ServerSettings.Default.TimeoutKA) * 1000);
+            int keepAliveTimeout = int.Parse(ServerSettings.Default.TimeoutKA) * 1000;
             while (isActive)
-
             {
-                sslStream.ReadTimeout = TimeOutconn;
-                sslStream.WriteTimeout = TimeOutConnv2;
+                sslStream.ReadTimeout = keepAliveTimeout;
+                sslStream.WriteTimeout = keepAliveTimeout;
 
                 // Read a message from the client.
                 string clientMessage = ReadMessage();

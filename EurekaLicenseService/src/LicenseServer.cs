@@ -69,23 +69,23 @@ public sealed class LicenseServer : IEurekaServerListener
                 {
                     if (!eulicense.Locked)
                     {
-                        ClientConnectionBase clientThread = null;
+                        ClientConnectionBase clientSession = null;
                         if(eulicense.Version == 1)
-                            clientThread = new ClientSessionV1(client, _serverCertificate, this, _svc);
+                            clientSession = new ClientSessionV1(client, _serverCertificate, this, _svc);
                         else if(eulicense.Version == 2)
-                            clientThread = new LicenseSession(client, _serverCertificate, this, _svc);
+                            clientSession = new LicenseSession(client, _serverCertificate, this, _svc);
                         else if(eulicense.Version == 3)
-                            clientThread = new FloatingLicenseSession(client, _serverCertificate, this, _svc);
+                            clientSession = new FloatingLicenseSession(client, _serverCertificate, this, _svc);
 
-                        if (clientThread != null)
+                        if (clientSession != null)
                         {
                             i++;
-                            Log(clientThread.GetConnectionInfo() + " : client connected, waiting for authentication");
-                            _clientList.Add(clientThread);
+                            Log(clientSession.GetConnectionInfo() + " : client connected, waiting for authentication");
+                            _clientList.Add(clientSession);
 
-                            svcStatus.AddClient(clientThread.GetWcfClient());
+                            svcStatus.AddClient(clientSession.GetWcfClient());
 
-                            Thread thClient = new Thread(new ThreadStart(clientThread.Run));
+                            Thread thClient = new Thread(new ThreadStart(clientSession.Run));
                             thClient.Name = i.ToString();
                             thClient.Start();
 
