@@ -245,17 +245,27 @@ public class SessionTests
         {
             client.Ask("getmodule Alpha");
             monitor.Ask("FMS");
-            // The stop aborts each session thread, which the closed stream wakes into its log line. The log's lock is held
-            // while the threads end, so that the abort lands while they wait for it and not in the log file's write, where
-            // Mono leaves the file open and no later entry of the run is written. A thread that the abort reached before its
-            // log line waits for the lock in its abort handler: it has its abort already and is let go after a while.
+            // The stop closes each session's stream and aborts its thread. The closed stream wakes the thread, which first
+            // writes a trace line: with the trace on and the log's lock held while the threads end, each waits there until the
+            // abort ends it. So no abort lands in the log file's write (Mono then leaves the file open and no later entry of the
+            // run is written), and no session removes itself from the server's lists while the stop removes it. A thread that
+            // the abort reached before it woke waits for the lock in its abort handler, with its abort already, and is let go.
             List<Thread> sessions = server.GetClients().Select(c => (Thread)Reflect.Get(c, "workerThread"))
                 .Concat(monitors.GetSessions().Select(s => (Thread)Reflect.Get(s, "sessionThread"))).ToList();
-            lock (logLock)
+            bool trace = ServerSettings.Default.Trace;
+            ServerSettings.Default.Trace = true;
+            try
             {
-                server.Stop();
-                monitors.Stop();
-                sessions.ForEach(t => t.Join(2000));
+                lock (logLock)
+                {
+                    server.Stop();
+                    monitors.Stop();
+                    sessions.ForEach(t => t.Join(1000));
+                }
+            }
+            finally
+            {
+                ServerSettings.Default.Trace = trace;
             }
             Assert.True(sessions.All(t => t.Join(10000)));
             Assert.True(client.Dropped());
