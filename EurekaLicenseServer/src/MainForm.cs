@@ -451,6 +451,12 @@ public sealed class MainForm : Form
 
     private void eventLog1_EntryWritten(object sender, EntryWrittenEventArgs e)
     {
+        if (InvokeRequired)
+        {
+            Invoke(new EntryWrittenEventHandler(eventLog1_EntryWritten), sender, e);
+            return;
+        }
+
         ListViewItem newItem;
 
         string data = "Data: " + e.Entry.TimeWritten.ToString() + ",\tLog: " + e.Entry.Message;
@@ -492,6 +498,12 @@ public sealed class MainForm : Form
 
     private void UpdateStatus(EurekaServiceStatus status)
     {
+        if (InvokeRequired)
+        {
+            BeginInvoke(new Action<EurekaServiceStatus>(UpdateStatus), status);
+            return;
+        }
+
         if (lastStatus != null)
         {
             DateTime dt = status.UpdateTime;
