@@ -186,12 +186,19 @@ public class GuiTests
                 Assert.Equal(new[] { 7, 8 }, licences.Nodes.Cast<TreeNode>().Select(n => n.ImageIndex));
                 Assert.Equal("Scanner", Field<TreeView>(form, "treeView2").Nodes[1].Nodes[0].Text);
 
+                // Mono raises the event list's entries and the status callbacks on other threads: the window draws them on its own.
+                ListView events = Field<ListView>(form, "listView1");
+                List<int> drawing = new List<int>();
+                InvalidateEventHandler record = (s, e) => { lock (drawing) drawing.Add(Thread.CurrentThread.ManagedThreadId); };
+                events.Invalidated += record;
+                Field<TreeView>(form, "treeView1").Invalidated += record;
                 using (Client late = new Client(host.Port, SslProtocols.Tls))
                 {
                     late.Ask("getmodule Beta");
                     Pump(() => clients.Nodes.Count == 2);
                 }
-                Pump(() => clients.Nodes.Count == 1);
+                Pump(() => clients.Nodes.Count == 1 && events.Items.Cast<ListViewItem>().Any(i => i.Text.EndsWith(" disconnected")));
+                lock (drawing) Assert.Equal(new[] { Thread.CurrentThread.ManagedThreadId }, drawing.Distinct());
 
                 Dialogs unavailable = new Dialogs(Dialogs.Ok);
                 Reflect.Call(form, "changeLicenseName", licences.Nodes[0]);
